@@ -7,34 +7,8 @@ using UnityEngine;
 
 namespace ValheimCheatMenu
 {
-    [BepInPlugin("com.valheimcheatmenu.local", "Valheim Ultimate DevTool", "0.3.0")]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
-        private Character _aiSelected;
-        private Character _aiAttackTarget;
-        private Vector2 _aiListScroll;
-        private Vector2 _aiActionScroll;
-        private float _aiScanAt;
-        private bool _aiBulk;
-        internal static Plugin WaveTools;
-        private WavePlan _waveRun;
-        private BepInEx.Configuration.ConfigEntry<string> _waveConfig;
-        private BepInEx.Configuration.ConfigEntry<bool> _waveHudConfig;
-        private float _waveHudUntil;
-        private List<WaveEntry> _waveQueue;
-        private int _waveSpawnIndex;
-        private Player _wavePlayer;
-        private ZNetScene _waveScene;
-        private Vector3 _waveAnchor;
-        private bool _waveHasAnchor;
-        private float _waveSpawnAt;
-        private const float SpawnCleanupRadius = 30f;
-        private GUIStyle _playerOffStyle;
-        private GUIStyle _playerOnStyle;
-        private GUIStyle _playerLabelStyle;
-        private GUIStyle _playerHeadingStyle;
-        private GUIStyle _playerTrackStyle;
-        private GUIStyle _playerThumbStyle;
         /// <summary>
         /// Keyed by the Unity instance ID of the Character.
         /// </summary>
