@@ -12,7 +12,7 @@ namespace ValheimCheatMenu;
 /// Paints per-world ground-cover biomes onto one-metre cells. The data lives in memory and is
 /// serialised into one config string.
 /// </summary>
-internal static class CultivatorBiomePaint
+internal static partial class CultivatorBiomePaint
 {
     internal static readonly (Heightmap.Biome Value, string Ru, string En)[] Biomes =
     [
@@ -96,17 +96,6 @@ internal static class CultivatorBiomePaint
         // When the config file does not save on every set, write it out here so the data reaches
         // disk.
         if (!_saved.ConfigFile.SaveOnConfigSet) _saved.ConfigFile.Save();
-    }
-
-    /// <summary>
-    /// Brush strokes only mark the data dirty. This writes it once, and leaves _dirty set if saving
-    /// throws so a later call tries again.
-    /// </summary>
-    internal static void FlushBrushChanges()
-    {
-        if (!_dirty) return;
-        try { Save(); _dirty = false; }
-        catch (Exception error) { Debug.LogWarning("[DevTool terrain] Could not save ground cover: " + error.Message); }
     }
 
     /// <summary>
@@ -218,118 +207,6 @@ internal static class CultivatorBiomePaint
         }
         if (_cellCount + newCells > MaxCells) return false;
         if (result.Changes.Count > 0) stamp = result;
-        return true;
-    }
-
-    /// <summary>
-    /// Marks dirty instead of saving, so many strokes can be written in one FlushBrushChanges.
-    /// </summary>
-    internal static void ApplyBrushStamp(BrushStamp stamp)
-    {
-        foreach ((Vector2Int cell, _) in stamp.Changes) SetCell(stamp.World, cell, stamp.Biome);
-        _dirty = true;
-    }
-
-    /// <summary>
-    /// Restores only cells that still hold the stamp's biome, so later strokes over the same cells
-    /// survive. Returns the number restored, and zero in a different world.
-    /// </summary>
-    internal static int UndoBrushStamp(BrushStamp stamp)
-    {
-        World world = ZNet.instance != null ? ZNet.instance.GetWorld() : null;
-        if (world == null || world.m_uid != stamp.World) return 0;
-        Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>> chunks = CurrentChunks();
-        int restored = 0;
-        foreach ((Vector2Int cell, Heightmap.Biome previous) in stamp.Changes)
-        {
-            if (At(chunks, cell) != stamp.Biome ||
-                stamp.Biome == Heightmap.Biome.None && _cellCount >= MaxCells) continue;
-            SetCell(stamp.World, cell, previous);
-            // The first restore may create this world's entry. Fetch it so later At lookups see
-            // restored cells.
-            chunks ??= CurrentChunks();
-            restored++;
-        }
-        _dirty |= restored > 0;
-        return restored;
-    }
-
-    /// <summary>
-    /// Paints a disc at once. Fails when PrivateArea.CheckAccess denies the area, when any cell
-    /// lies off a loaded heightmap, when the cap would be passed, or when any terrain is not owned
-    /// here.
-    /// </summary>
-    internal static bool Apply(Vector3 point, float radius, Heightmap.Biome biome)
-    {
-        World world = ZNet.instance != null ? ZNet.instance.GetWorld() : null;
-        if (_saved == null || world == null || !PrivateArea.CheckAccess(point, radius, false, false))
-            return false;
-        List<Heightmap> heightmaps = [];
-        Heightmap.FindHeightmap(point, radius + 1.0f, heightmaps);
-        if (heightmaps.Count == 0) return false;
-
-        Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>> chunks = CurrentChunks();
-        List<Vector2Int> cells = [];
-        int newCells = 0;
-        float squaredRadius = radius * radius;
-        for (int z = Mathf.CeilToInt(point.z - radius);
-             z <= Mathf.FloorToInt(point.z + radius); z++)
-        {
-            for (int x = Mathf.CeilToInt(point.x - radius);
-                 x <= Mathf.FloorToInt(point.x + radius); x++)
-            {
-                float dx = x - point.x, dz = z - point.z;
-                if (dx * dx + dz * dz > squaredRadius) continue;
-                // One cell off a loaded heightmap aborts the whole paint before anything changes.
-                if (Heightmap.FindHeightmap(new Vector3(x, point.y, z)) == null) return false;
-                Vector2Int cell = new(x, z);
-                if (At(chunks, cell) == Heightmap.Biome.None) newCells++;
-                cells.Add(cell);
-            }
-        }
-        // Clearing with None only removes cells, so it skips the cap check.
-        if (biome != Heightmap.Biome.None && _cellCount + newCells > MaxCells) return false;
-
-        if (biome != Heightmap.Biome.None)
-        {
-            List<TerrainComp> compilers = [];
-            foreach (Heightmap heightmap in heightmaps)
-            {
-                TerrainComp terrain = heightmap.GetAndCreateTerrainCompiler();
-                ZNetView view = terrain != null ? terrain.GetComponent<ZNetView>() : null;
-                // Every terrain compiler must be owned here before any operation runs, so the
-                // paint is never applied to only part of the area.
-                if (view == null || !view.IsValid() || !view.IsOwner()) return false;
-                compilers.Add(terrain);
-            }
-            TerrainOp.Settings settings = new()
-            {
-                m_paintCleared = true, m_paintType = TerrainModifier.PaintType.Reset,
-                m_paintRadius = radius, m_paintStrength = 1.0f, m_paintExp = 0.0f,
-            };
-            // The flag marks these operations as this class's own. It is restored in finally, so a
-            // throwing Invoke still leaves the previous value.
-            bool previousGuard = Plugin.OwnTerrainOperation;
-            try
-            {
-                Plugin.OwnTerrainOperation = true;
-                foreach (TerrainComp terrain in compilers)
-                    TerrainOperation.Invoke(terrain, [point, Vector3.forward, settings]);
-            }
-            finally { Plugin.OwnTerrainOperation = previousGuard; }
-        }
-        // Cells are stored only after the terrain step has run.
-        foreach (Vector2Int cell in cells) SetCell(world.m_uid, cell, biome);
-        // A failed save is only logged. The cells stay in memory.
-        try { Save(); }
-        catch (Exception error)
-        {
-            Debug.LogWarning("[DevTool cultivator] Could not save ground cover: " + error.Message);
-        }
-        // Rebuild the affected meshes and grass so the change shows at once.
-        foreach (Heightmap heightmap in heightmaps) heightmap.Poke(true, false);
-        if (ClutterSystem.instance != null)
-            ClutterSystem.instance.ResetGrass(point, radius + 1.0f);
         return true;
     }
 

@@ -103,11 +103,6 @@ namespace ValheimCheatMenu
             GUI.enabled = enabledBefore;
             GUI.Label(new Rect(x, y, width, 70), MenuLanguage.Text(_equipmentSetStatus), ShellText(_playerLabelStyle, _equipmentSetStatus, new Rect(0, 0, width, 70), false));
         }
-        private void SetExtendedCultivator(bool enabled)
-        {
-            ExtendedCultivator.Enabled = enabled;
-            ExtendedCultivator.Refresh();
-        }
         internal bool FlyingHammerActive { get { return _worldBuildMode == WorldBuildMode.FlyingHammer; } }
 
         private static bool HasFlyingBuildTool(Player player)

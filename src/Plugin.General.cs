@@ -4,7 +4,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -15,7 +14,7 @@ using Object = UnityEngine.Object;
 
 namespace ValheimCheatMenu
 {
-    internal static class CultivatorBiomePaint
+    internal static partial class CultivatorBiomePaint
     {
         private static readonly int CoverKey = "ValheimCheatMenu.BiomeCover.v1".GetStableHashCode();
         private static readonly FieldInfo TerrainCompilers = AccessTools.Field(typeof(TerrainComp), "s_instances");
@@ -192,58 +191,6 @@ namespace ValheimCheatMenu
             RebuildCoverMaps.Clear();
         }
 
-        private const int MaxCells = 50000;
-        internal static readonly (Heightmap.Biome Biome, string RussianName, string EnglishName)[] Biomes =
-        {
-            (Heightmap.Biome.Meadows, "Луга", "Meadows"), (Heightmap.Biome.BlackForest, "Чёрный лес", "Black Forest"),
-            (Heightmap.Biome.Swamp, "Болото", "Swamp"), (Heightmap.Biome.Mountain, "Горы", "Mountains"),
-            (Heightmap.Biome.Plains, "Равнины", "Plains"), (Heightmap.Biome.Mistlands, "Туманные земли", "Mistlands"),
-            (Heightmap.Biome.AshLands, "Пепельные земли", "Ashlands"), (Heightmap.Biome.DeepNorth, "Крайний Север", "Deep North")
-        };
-        private const int ChunkSize = 16;
-        private static ConfigEntry<string> _saved;
-        private static readonly Dictionary<long, Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>>> Worlds =
-            new Dictionary<long, Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>>>();
-        private static int _cellCount;
-        private static bool _dirty;
-
-        internal static void Initialize(ConfigFile config)
-        {
-            _saved = config.Bind("Cultivator", "BiomeCover", "", "Local ground cover data stored by world ID.");
-            Worlds.Clear();
-            _cellCount = 0;
-            _dirty = false;
-            // Entries use the form "world,x,z,id" separated by ';', for example "123,10,-4,1".
-            // Malformed entries and ids not in Biomes are skipped. Loading stops at MaxCells.
-            foreach (string text in _saved.Value.Split(';'))
-            {
-                if (_cellCount >= MaxCells)
-                    break;
-                string[] part = text.Split(',');
-                if (part.Length != 4 || !long.TryParse(part[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out long world)
-                    || !int.TryParse(part[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int x)
-                    || !int.TryParse(part[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int z)
-                    || !int.TryParse(part[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out int id)
-                    || !Array.Exists(Biomes, biome => (int)biome.Biome == id)) continue;
-                SetCell(world, new Vector2Int(x, z), (Heightmap.Biome)id);
-            }
-        }
-
-        private static void Save()
-        {
-            StringBuilder saved = new StringBuilder();
-            foreach (var world in Worlds)
-            foreach (Dictionary<Vector2Int, Heightmap.Biome> sector in world.Value.Values)
-            foreach (var cell in sector)
-            {
-                if (saved.Length > 0) saved.Append(';');
-                saved.AppendFormat(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", world.Key, cell.Key.x, cell.Key.y, (int)cell.Value);
-            }
-            _saved.Value = saved.ToString();
-            // Writes the file explicitly only when setting the value does not already save it.
-            if (!_saved.ConfigFile.SaveOnConfigSet) _saved.ConfigFile.Save();
-        }
-
         internal static void FlushBrushChanges()
         {
             // Publishes pending sector edits first. _dirty stays set if saving throws, so the next
@@ -252,87 +199,6 @@ namespace ValheimCheatMenu
             if (!_dirty) return;
             try { Save(); _dirty = false; }
             catch (Exception ex) { Debug.LogWarning("[DevTool terrain] Could not save ground cover: " + ex.Message); }
-        }
-
-        private static Vector2Int ToCell(float x, float z) => new Vector2Int(Mathf.RoundToInt(x), Mathf.RoundToInt(z));
-        /// <summary>
-        /// Division is floored so that negative cells group correctly. Cell -1 maps to chunk -1,
-        /// and cells 0..15 map to chunk 0.
-        /// </summary>
-        private static Vector2Int ToChunk(Vector2Int cell) => new Vector2Int(Mathf.FloorToInt(cell.x / (float)ChunkSize), Mathf.FloorToInt(cell.y / (float)ChunkSize));
-        private static void SetCell(long world, Vector2Int cell, Heightmap.Biome biome)
-        {
-            if (!Worlds.TryGetValue(world, out Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>> chunks))
-            {
-                if (biome == Heightmap.Biome.None) return;
-                Worlds.Add(world, chunks = new Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>>());
-            }
-
-            Vector2Int key = ToChunk(cell);
-            if (!chunks.TryGetValue(key, out Dictionary<Vector2Int, Heightmap.Biome> sector))
-            {
-                if (biome == Heightmap.Biome.None) return;
-                chunks.Add(key, sector = new Dictionary<Vector2Int, Heightmap.Biome>());
-            }
-            if (biome == Heightmap.Biome.None)
-            {
-                if (sector.Remove(cell)) _cellCount--;
-                if (sector.Count == 0) chunks.Remove(key);
-                if (chunks.Count == 0) Worlds.Remove(world);
-                return;
-            }
-            if (!sector.ContainsKey(cell)) _cellCount++;
-            sector[cell] = biome;
-        }
-
-        private static Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>> CurrentChunks()
-        {
-            World world = Worlds.Count == 0 || ZNet.instance == null ? null : ZNet.instance.GetWorld();
-            return world != null && Worlds.TryGetValue(world.m_uid, out Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>> chunks) ? chunks : null;
-        }
-
-        private static Heightmap.Biome At(Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>> chunks, Vector2Int cell)
-        {
-            return chunks != null && chunks.TryGetValue(ToChunk(cell), out Dictionary<Vector2Int, Heightmap.Biome> sector)
-                && sector.TryGetValue(cell, out Heightmap.Biome biome) ? biome : Heightmap.Biome.None;
-        }
-
-        internal sealed class BrushStamp
-        {
-            internal long World;
-            internal Heightmap.Biome Biome;
-            internal readonly List<(Vector2Int Cell, Heightmap.Biome Previous)> Changes =
-                new List<(Vector2Int, Heightmap.Biome)>();
-        }
-
-        internal static bool TryPrepareBrushStamp(Vector3 point, float radius, bool square,
-            Heightmap.Biome biome, out BrushStamp stamp)
-        {
-            stamp = null;
-            World world = ZNet.instance == null ? null : ZNet.instance.GetWorld();
-            if (_saved == null || world == null) return false;
-
-            BrushStamp prepared = new BrushStamp { World = world.m_uid, Biome = biome };
-            Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>> chunks = CurrentChunks();
-            int additions = 0;
-            float radiusSqr = radius * radius;
-            // The bounds keep only integer cells inside point ± radius. For example, x = 10.4 with
-            // radius 2 scans x = 9..12.
-            for (int z = Mathf.CeilToInt(point.z - radius); z <= Mathf.FloorToInt(point.z + radius); z++)
-            for (int x = Mathf.CeilToInt(point.x - radius); x <= Mathf.FloorToInt(point.x + radius); x++)
-            {
-                float dx = x - point.x, dz = z - point.z;
-                if (!square && dx * dx + dz * dz > radiusSqr) continue;
-                Vector2Int cell = new Vector2Int(x, z);
-                Heightmap.Biome previous = At(chunks, cell);
-                if (previous == biome) continue;
-                if (previous == Heightmap.Biome.None) additions++;
-                // The previous biome is recorded so undo can restore it.
-                prepared.Changes.Add((cell, previous));
-            }
-            if (_cellCount + additions > MaxCells) return false;
-            if (prepared.Changes.Count > 0) stamp = prepared;
-            return true;
         }
 
         internal static void ApplyBrushStamp(BrushStamp stamp)
@@ -426,77 +292,6 @@ namespace ValheimCheatMenu
             foreach (Heightmap map in maps) map.Poke(1, false);
             if (ClutterSystem.instance != null) ClutterSystem.instance.ResetGrass(point, radius + 1f);
             return true;
-        }
-
-        private static readonly MethodInfo TerrainOperation = AccessTools.Method(typeof(TerrainComp), "DoOperation");
-
-        [HarmonyPatch(typeof(Heightmap), "RebuildRenderMesh")]
-        private static class ApplyGroundColors
-        {
-            private static void Postfix(Heightmap __instance, Mesh ___m_renderMesh, bool ___m_isDistantLod)
-            {
-                Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>> chunks = CurrentChunks();
-                if (chunks == null || ___m_isDistantLod || ___m_renderMesh == null) return;
-                float step = __instance.m_scale;
-                int width = __instance.m_width;
-                // Vertices form a (width + 1)² grid, so gx and gz may equal width.
-                int stride = width + 1;
-                Vector3 center = __instance.transform.position;
-                float originX = center.x - width * step / 2f, originZ = center.z - width * step / 2f;
-                Vector2Int min = ToChunk(ToCell(originX, originZ));
-                Vector2Int max = ToChunk(ToCell(originX + width * step, originZ + width * step));
-                Color32[] colors = null;
-                for (int z = min.y; z <= max.y; z++)
-                for (int x = min.x; x <= max.x; x++)
-                {
-                    if (!chunks.TryGetValue(new Vector2Int(x, z), out Dictionary<Vector2Int, Heightmap.Biome> edits)) continue;
-                    // Mesh colours are read only when a painted chunk overlaps this heightmap.
-                    if (colors == null) colors = ___m_renderMesh.colors32;
-                    if (colors.Length != stride * stride) return;
-                    foreach (var edit in edits)
-                    {
-                        int gx = Mathf.RoundToInt((edit.Key.x - originX) / step), gz = Mathf.RoundToInt((edit.Key.y - originZ) / step);
-                        // A cell is coloured only if a vertex rounds back to exactly that cell.
-                        // This matters when the vertex step spans several cells.
-                        if (gx < 0 || gx > width || gz < 0 || gz > width || ToCell(originX + gx * step, originZ + gz * step) != edit.Key) continue;
-                        colors[gz * stride + gx] = Heightmap.GetBiomeColor(edit.Value);
-                    }
-                }
-                if (colors != null) ___m_renderMesh.colors32 = colors;
-            }
-        }
-
-        [HarmonyPatch(typeof(ClutterSystem), "GetPatchBiomes")]
-        private static class IncludePaintedGrass
-        {
-            private static void Postfix(Vector3 __0, float __1, ref Heightmap.Biome __result)
-            {
-                Dictionary<Vector2Int, Dictionary<Vector2Int, Heightmap.Biome>> chunks = CurrentChunks();
-                if (chunks == null) return;
-                Vector3 center = __0;
-                Vector2Int min = ToChunk(ToCell(center.x - __1, center.z - __1));
-                Vector2Int max = ToChunk(ToCell(center.x + __1, center.z + __1));
-                for (int z = min.y; z <= max.y; z++)
-                for (int x = min.x; x <= max.x; x++)
-                {
-                    if (!chunks.TryGetValue(new Vector2Int(x, z), out Dictionary<Vector2Int, Heightmap.Biome> sector)) continue;
-                    // Adds every biome painted in overlapping chunks. Because the test is per
-                    // chunk, biomes slightly outside the radius can be included.
-                    foreach (Heightmap.Biome biome in sector.Values) __result |= biome;
-                }
-            }
-        }
-
-        [HarmonyPatch(typeof(ClutterSystem), "GetGroundInfo")]
-        private static class ChoosePaintedGrass
-        {
-            private static void Postfix(bool __result, ref Vector3 __1, ref Heightmap.Biome __4)
-            {
-                if (!__result) return;
-                // A painted cell overrides the natural biome reported for this ground point.
-                Heightmap.Biome painted = At(CurrentChunks(), ToCell(__1.x, __1.z));
-                if (painted != Heightmap.Biome.None) __4 = painted;
-            }
         }
     }
 }
