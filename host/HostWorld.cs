@@ -76,6 +76,8 @@ namespace Host
             Piece("stone_wall_2x1", "Stone wall", new Vector3(2, 1, 0.5f), 1000, ("Stone", 6));
             Piece("stone_floor_2x2", "Stone floor", new Vector3(2, 0.5f, 2), 1000, ("Stone", 6));
             Piece("stone_stair", "Stone stair", new Vector3(1, 2, 2), 1000, ("Stone", 6));
+            Piece("stone_wall_4x2", "Stone wall 4x2", new Vector3(4, 2, 0.5f), 1500, ("Stone", 10));
+            Piece("stone_pillar", "Stone pillar", new Vector3(0.5f, 2, 0.5f), 1000, ("Stone", 4));
             Piece("wood_door", "Wood door", new Vector3(1, 2, 0.2f), 200, ("Wood", 4)).gameObject.AddComponent<Door>();
             Piece("fire_pit", "Campfire", new Vector3(1, 0.5f, 1), 100, ("Stone", 5)).gameObject.AddComponent<Fireplace>().m_fuelItem = Drop("Wood");
             Piece("smelter", "Smelter", new Vector3(2, 3, 2), 1500, ("Stone", 20)).gameObject.AddComponent<Smelter>().m_fuelItem = Drop("Coal");
@@ -158,6 +160,11 @@ namespace Host
             prefab.AddComponent<WearNTear>().m_health = health;
             prefab.AddComponent<BoxCollider>().size = size;
             prefab.GetComponent<BoxCollider>().center = new Vector3(0, size.y / 2, 0);
+            // Snap points at the box's corners; a stair's run from its bottom front edge to its top back edge.
+            foreach (float x in new[] { -size.x / 2, size.x / 2 })
+                foreach (float y in new[] { 0f, size.y })
+                    foreach (float z in name.Contains("stair") ? new[] { y == 0 ? -size.z / 2 : size.z / 2 } : new[] { -size.z / 2, size.z / 2 })
+                    { Transform snap = new GameObject("_snappoint").transform; snap.SetParent(prefab.transform, false); snap.localPosition = new Vector3(x, y, z); }
             return piece;
         }
 
@@ -177,7 +184,11 @@ namespace Host
             Vector3 flat = point - Player.transform.position;
             flat.y = 0;
             if (flat.sqrMagnitude > 0.0001f) Player.transform.rotation = Quaternion.LookRotation(flat);
-            camera.rotation = Quaternion.LookRotation(point - camera.position);
+            if (Field<bool>(GameCamera.instance, "m_freeFly")) { camera.rotation = Quaternion.LookRotation(point - camera.position); return; }
+            // A following camera stands behind the eye along its own heading, so its centre ray always passes the eye.
+            Vector3 eye = (Player.m_eye != null ? Player.m_eye : Player.transform).position + Vector3.up * 1.6f;
+            camera.rotation = Quaternion.LookRotation(point - eye);
+            camera.position = eye - camera.forward * GameCamera.instance.m_distance;
         }
 
         public string Describe()
@@ -220,7 +231,8 @@ namespace Host
                 bool[] height = Field<bool[]>(comp, "m_modifiedHeight"), paint = Field<bool[]>(comp, "m_modifiedPaint");
                 if (level == null) continue;
                 text.AppendLine($"terrain {comp.transform.position}: {height.Count(m => m)} vertices raised/lowered " +
-                    $"(level {level.Min():0.##}..{level.Max():0.##}), {paint.Count(m => m)} painted");
+                    $"(level {level.Min():0.##}..{level.Max():0.##}), {paint.Count(m => m)} painted, " +
+                    $"{comp.GetComponent<ZNetView>().GetZDO().GetByteArray("ValheimCheatMenu.BiomeCover.v1".GetStableHashCode())?.Count(b => b != 0) ?? 0} cover cells");
             }
             if (player != null && Heightmap.FindHeightmap(player.transform.position) is Heightmap map && map.GetWorldHeight(player.transform.position, out float ground))
                 text.AppendLine($"ground under player {ground:0.##}");
@@ -232,7 +244,7 @@ namespace Host
 
         private static string Name(Object o) => o == null ? "-" : o.name.Replace("(Clone)", "");
 
-        private static string Stacks(Inventory inventory) => string.Join(", ", inventory.GetAllItems().Select(i =>
+        private static string Stacks(Inventory inventory) => string.Join(", ", inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).Select(i =>
             $"{i.m_shared.m_name} x{i.m_stack}{(i.m_equipped ? " (equipped)" : "")}"));
     }
 }

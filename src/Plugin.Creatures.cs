@@ -131,6 +131,7 @@ namespace ValheimCheatMenu
             _spawnPreviewObject.transform.SetParent(_spawnPreviewRoot.transform, true);
             // Reversed, so scripts that depend on others go first.
             foreach (MonoBehaviour script in _spawnPreviewObject.GetComponentsInChildren<MonoBehaviour>(true).Reverse()) DestroyImmediate(script);
+            foreach (Rigidbody body in _spawnPreviewObject.GetComponentsInChildren<Rigidbody>(true)) body.isKinematic = true;
             _spawnPreviewObject.SetActive(true);
             _spawnPreviewYaw = 180f; _spawnPreviewPitch = 0f;
             _spawnPreviewObject.transform.localRotation = Quaternion.Euler(0f, _spawnPreviewYaw, 0f);

@@ -29,7 +29,7 @@ public partial class Plugin : BaseUnityPlugin
     private readonly List<Bounds> _editGhostBounds = new();
 
     private List<BuildingBlueprint> _blueprints = new();
-    private string _blueprintName = "", _blueprintStatus = "", _blueprintSaveStatus = "";
+    private string _blueprintName = "Новый чертёж", _blueprintStatus = "", _blueprintSaveStatus = "";
     private string _blueprintX = "0", _blueprintY = "0", _blueprintZ = "0", _blueprintYaw = "0";
 
     private readonly string[] _generatorShapes = { "Пол", "Стена", "Лестница", "Мост", "Башня" };
@@ -116,6 +116,7 @@ public partial class Plugin : BaseUnityPlugin
                 minAlong = Mathf.CeilToInt((TowerGeneratorRules.Sections(plan) * Mathf.Abs(plan.Stair.Depth) + floor.Depth) / floor.Depth - .001f);
             }
         }
+        // A part that cannot be measured keeps the material's step; the page shows why it fails.
         catch (Exception) { }
         _generatorAcross = _towerAcross = TowerSize(_generatorAcross, _towerAcross, step, minAcross);
         _generatorAlong = _towerAlong = TowerSize(_generatorAlong, _towerAlong, step, minAlong);

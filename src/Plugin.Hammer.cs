@@ -47,7 +47,7 @@ public partial class Plugin
     [HarmonyPatch(typeof(Player), "PlacePiece")]
     private static class HammerPlacementHook
     {
-        private static int _depth;
+        private static bool _capturing;
         private static GameObject _placed;
 
         private static bool Prefix(Player __instance, ref bool __result, out Dictionary<ItemDrop.ItemData, int> __state)
@@ -56,15 +56,17 @@ public partial class Plugin
             if (!HammerActionAllowed(__instance)) { __result = false; return false; }
             __state = new Dictionary<ItemDrop.ItemData, int>();
             foreach (ItemDrop.ItemData item in __instance.GetInventory().GetAllItems()) __state[item] = item.m_stack;
-            if (_depth++ == 0) _placed = null;
+            _placed = null;
+            _capturing = true;
             return true;
         }
 
         private static void Postfix(Player __instance, Dictionary<ItemDrop.ItemData, int> __state)
         {
-            if (__state == null || --_depth > 0) return;
+            if (__state == null) return;
             GameObject placed = _placed;
             _placed = null;
+            _capturing = false;
             if (placed == null || HammerTools == null) return;
             List<ItemDrop.ItemData> items = __instance.GetInventory().GetAllItems();
             List<ItemDrop.ItemData> spent = new List<ItemDrop.ItemData>();
@@ -82,7 +84,7 @@ public partial class Plugin
         [HarmonyPatch(typeof(Piece), "SetCreator")]
         private static class PlacedPiece
         {
-            private static void Postfix(Piece __instance) { if (_depth > 0) _placed = __instance.gameObject; }
+            private static void Postfix(Piece __instance) { if (_capturing) _placed = __instance.gameObject; }
         }
     }
 
@@ -104,7 +106,7 @@ public partial class Plugin
             {
                 if (instruction.Calls(remove))
                 {
-                    // The player goes on the stack after the call's own arguments. Jumps to the call now land on it.
+                    // The player is pushed after the call's own arguments; a jump to the call lands on that push.
                     CodeInstruction player = new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0);
                     player.labels.AddRange(instruction.labels);
                     instruction.labels.Clear();

@@ -256,8 +256,9 @@ namespace ValheimCheatMenu
                 GUI.Label(new Rect(details.x + 100f, details.y, details.width - 100f, 88f), MenuLanguage.Text(info.DisplayName) + "\n" + info.PrefabName, _catalogText);
                 string text = _itemCategoryNames[info.Category] + "\nВес: " + shared.m_weight.ToString("0.##") + " · Стопка: " + shared.m_maxStackSize + " · Ур.: " + shared.m_maxQuality + " · Цена: " + shared.m_value + "\n\n" + ResolveItemDisplayName(shared.m_description);
                 Rect view = new Rect(details.x, details.y + 98f, details.width, details.height - 98f);
-                _catalogInfoScroll = GUI.BeginScrollView(view, _catalogInfoScroll, new Rect(0f, 0f, view.width - 22f, Mathf.Max(view.height, _catalogText.CalcHeight(new GUIContent(text), view.width - 22f))));
-                GUI.Label(new Rect(0f, 0f, view.width - 22f, Mathf.Max(view.height, _catalogText.CalcHeight(new GUIContent(text), view.width - 22f))), MenuLanguage.Text(text), _catalogText);
+                Rect content = new Rect(0f, 0f, view.width - 22f, Mathf.Max(view.height, _catalogText.CalcHeight(new GUIContent(text), view.width - 22f)));
+                _catalogInfoScroll = GUI.BeginScrollView(view, _catalogInfoScroll, content);
+                GUI.Label(content, MenuLanguage.Text(text), _catalogText);
                 GUI.EndScrollView();
             }
             Event current = Event.current;

@@ -79,15 +79,17 @@ public partial class Plugin
             EscapeCloseFrame = Time.frameCount;
         }
         if (_showWindow) { Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
+        UpdateBuildingEditor();
         UpdateBuildingTools();
         UpdateBuildingSelectionHighlight();
-        UpdateBuildingEditor();
         FlushBaseSnapshotLinks();
         UpdateWaves();
+        UpdateCreatures();
         UpdateCameraTools();
         UpdateWorldBuild();
         CultivatorBiomePaint.UpdateNetworkCover();
         UpdateFlyingHammer();
+        ApplyPendingFavoriteFilter();
     }
 
     private void OnGUI()
@@ -95,6 +97,7 @@ public partial class Plugin
         DrawBuildingSelection();
         DrawBuildingEditPreview();
         DrawWorldBuildHud();
+        DrawWaveHud();
         if (_showWindow) DrawMenuWindow();
     }
 
@@ -102,6 +105,7 @@ public partial class Plugin
     {
         _harmony?.UnpatchAll(_harmony.Id);
         RestoreAllAi();
+        DestroySpawnPreview();
         ClearBuildingSelectionHighlights();
         DestroyTerrainBrush();
         if (_freeCamera || _photoMode || _controlledCamera != null) StopCameraTools();

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Reflection;
+using UnityEngine;
 using Xunit;
 
 namespace ValheimCheatMenu.Tests;
@@ -157,5 +160,178 @@ public class BuildingEditTests
         Assert.Throws<InvalidOperationException>(() => TowerGeneratorRules.Generate(plan));
         plan.Depth = 3; plan.Wall = new GeneratorModule { Width = 4, Height = 2 };
         Assert.Throws<InvalidOperationException>(() => TowerGeneratorRules.Generate(plan));
+    }
+
+    /// <summary>A host with the menu open and the named rows of the nearby list selected.</summary>
+    private static Host.HostSession Selected(params string[] rows)
+    {
+        var s = new Host.HostSession();
+        s.Run("key F6");
+        s.Run("click Постройки рядом");
+        s.Run("click ОБНОВИТЬ СПИСОК");
+        foreach (string row in rows) s.Run("click " + row);
+        return s;
+    }
+
+    private static object Field(object target, string name) =>
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).GetValue(target);
+
+    private static Piece[] Pieces(string prefab) => Piece.GetAllPieces().Where(p => p != null && p.name.Replace("(Clone)", "") == prefab).ToArray();
+
+    /// <summary>Puts the mouse over a world point, where the placement mode follows it.</summary>
+    private static void PointAt(Host.HostSession s, Vector3 point)
+    {
+        Vector3 screen = GameCamera.instance.GetCamera().WorldToScreenPoint(point);
+        s.Run(string.Format(CultureInfo.InvariantCulture, "mouse {0} {1}", screen.x, Screen.height - screen.y));
+    }
+
+    [Fact]
+    public void MoveAndRotateTheGroupAsOneUndoableEdit()
+    {
+        var s = Selected("Wood wall 1", "Wood wall 2", "Wood floor");
+        s.Run("click Редактор построек");
+        s.Run("click + 1"); s.Run("click + 1"); s.Run("click + 3"); s.Run("click 90°"); s.Run("click + 4");
+        s.Run("click СОЗДАТЬ ПРЕДПРОСМОТР");
+        s.Run("click ПРИМЕНИТЬ ИЗМЕНЕНИЯ");
+        // Turned 90° about the centroid (7, 0, 4.67), then moved by (2, 0, 1).
+        string world = s.Run("world");
+        Assert.Contains("piece woodwall at (8.33, 0.00, 6.67) yaw 90 health 400/400", world);
+        Assert.Contains("piece woodwall at (8.33, 0.00, 4.67) yaw 90", world);
+        Assert.Contains("piece wood_floor at (10.33, 0.00, 5.67) yaw 90", world);
+        Assert.All(Pieces("woodwall"), p => Assert.Equal(p.transform.position, p.GetComponent<ZNetView>().GetZDO().GetPosition()));
+        s.Run("key ctrl+z");
+        world = s.Run("world");
+        Assert.Contains("piece woodwall at (6.00, 0.00, 4.00) yaw 0", world);
+        Assert.Contains("piece wood_floor at (7.00, 0.00, 6.00) yaw 0", world);
+
+        typeof(Plugin).GetField("_editX", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(s.Plugin, "60");
+        s.Run("click СОЗДАТЬ ПРЕДПРОСМОТР");
+        Assert.StartsWith("Смещение: от −50 до 50 м", (string)Field(s.Plugin, "_editStatus"));
+        Assert.Null(Field(s.Plugin, "_editPreview"));
+    }
+
+    [Fact]
+    public void ReplaceKeepsPoseAndHealthShare()
+    {
+        var s = Selected("Wood wall 1", "Wood wall 2");
+        Pieces("woodwall").First(p => p.transform.position.x == 6f).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_health, 100f);
+        s.Run("click Редактор построек");
+        s.Run("click ЗАМЕНА ТИПА");
+        s.Run("click Wood wall × 2");
+        s.Run("frames 5");
+        s.Run("click Поиск новой детали");
+        s.Run("type stone_wall_2x1");
+        s.Run("click Stone wall");
+        s.Run("click СОЗДАТЬ ПРЕДПРОСМОТР");
+        s.Run("click ПРИМЕНИТЬ ИЗМЕНЕНИЯ");
+        string world = s.Run("world");
+        Assert.Contains("piece stone_wall_2x1 at (6.00, 0.00, 4.00) yaw 0 health 250/1000", world);
+        Assert.Contains("piece stone_wall_2x1 at (8.00, 0.00, 4.00) yaw 0 health 1000/1000", world);
+        Assert.Empty(Pieces("woodwall"));
+        Assert.All(Pieces("stone_wall_2x1"), p => Assert.Equal(1001L, p.GetCreator()));
+        s.Run("click РЕДАКТИРОВАНИЕ");
+        s.Run("key ctrl+z");
+        Assert.Contains("piece woodwall at (6.00, 0.00, 4.00) yaw 0 health 100/400", s.Run("world"));
+        Assert.Empty(Pieces("stone_wall_2x1"));
+    }
+
+    [Fact]
+    public void DeleteShowsAPreviewAndUndoRebuilds()
+    {
+        var s = Selected("Wood wall 1", "Wood wall 2", "Chest 1");
+        s.Run("click Редактор построек");
+        s.Run("click УДАЛЕНИЕ ГРУППЫ");
+        s.Run("click ПРОВЕРИТЬ УДАЛЕНИЕ");
+        Assert.Contains("Будет удалено: 2. Пропущено: 1.", s.Run("screen"));
+        s.Run("click УДАЛИТЬ 2 ДЕТАЛЕЙ");
+        s.Run("frames 2");
+        string world = s.Run("world");
+        Assert.DoesNotContain("woodwall", world);
+        Assert.DoesNotContain("drop ", world);
+        s.Run("key ctrl+z");
+        world = s.Run("world");
+        Assert.Contains("piece woodwall at (6.00, 0.00, 4.00) yaw 0 health 400/400", world);
+        Assert.Contains("piece woodwall at (8.00, 0.00, 4.00) yaw 0 health 400/400", world);
+    }
+
+    [Fact]
+    public void AnotherPeersPoseMarkerMovesThePiece()
+    {
+        var s = new Host.HostSession();
+        Piece pole = Pieces("wood_pole").Single();
+        ZDO zdo = pole.GetComponent<ZNetView>().GetZDO();
+        zdo.SetOwner(777);
+        zdo.SetPosition(new Vector3(9, 0, 9));
+        s.Run("frames 3");
+        Assert.Equal(new Vector3(9, 0, 6), pole.transform.position);
+        zdo.Set((int)Field(s.Plugin, "EditPoseKey"), 1);
+        s.Run("frames 90");
+        Assert.Equal(new Vector3(9, 0, 9), pole.transform.position);
+    }
+
+    [Fact]
+    public void LeavingTheCharacterDropsThePlacementPoint()
+    {
+        var s = new Host.HostSession();
+        s.Run("key F6");
+        s.Run("click Чертежи");
+        s.Run("click ТОЧКА НА ЗЕМЛЕ");
+        Assert.True((bool)Field(s.Plugin, "_blueprintHasAnchor"));
+        Player.m_localPlayer = null;
+        s.Run("frames 1");
+        Player.m_localPlayer = s.World.Player;
+        s.Run("frames 1");
+        Assert.False((bool)Field(s.Plugin, "_blueprintHasAnchor"));
+    }
+
+    [Fact]
+    public void BlueprintIsSavedOnceAndPlacedTurnedAfterARestart()
+    {
+        var s = Selected("Wood wall 1", "Wood wall 2", "Wood floor", "Wood pole");
+        s.Run("click ЧЕРТЁЖ ИЗ ВЫДЕЛЕНИЯ");
+        s.Run("click СОХРАНИТЬ КАК НОВЫЙ");
+        s.Run("click СОХРАНИТЬ КАК НОВЫЙ");
+        Assert.Contains("Название уже занято", s.Run("screen"));
+        Assert.Single(BlueprintCodec.Read(s.Run("config").Split('\n').First(l => l.StartsWith("Blueprints = "))["Blueprints = ".Length..]));
+
+        var r = s.Restart();
+        r.Run("key F6");
+        r.Run("click Чертежи");
+        r.Run("click Новый чертёж 1");
+        for (int i = 0; i < 3; i++) r.Run("click ПОВОРОТ:");
+        r.Run("click + 4");
+        r.Run("click ПРЕДПРОСМОТР И РАЗМЕЩЕНИЕ");
+        // The blueprint's origin is its bottom centre (7.5, 0, 5); 10 m east of it.
+        PointAt(r, new Vector3(17.5f, 0, 5));
+        r.Run("key Return");
+        string world = r.Run("world");
+        Assert.Contains("piece woodwall at (16.50, 0.00, 6.50) yaw 90 health 400/400", world);
+        Assert.Contains("piece wood_pole at (18.50, 0.00, 3.50) yaw 90", world);
+        // The four built pieces and the copy's four.
+        Assert.Equal(8, Pieces("woodwall").Length + Pieces("wood_floor").Length + Pieces("wood_pole").Length);
+    }
+
+    [Fact]
+    public void GeneratorPlacesAWallWithDoorwayAndATower()
+    {
+        var s = new Host.HostSession();
+        s.Run("key F6");
+        s.Run("click Генератор");
+        s.Run("click Стена");
+        s.Run("click Дверной проём");
+        Assert.Contains("Стена · деталей: 5 / 200", s.Run("screen"));
+        s.Run("click ПРЕДПРОСМОТР В МИРЕ");
+        PointAt(s, new Vector3(0, 0, 20));
+        s.Run("key Return");
+        Assert.Equal(5, Pieces("woodwall").Count(p => p.transform.position.z > 19f));
+        Assert.DoesNotContain(Pieces("woodwall"), p => p.transform.position == new Vector3(0, 0, 20));
+
+        s.Run("click Башня");
+        Assert.Contains("Башня · деталей: 74 / 200", s.Run("screen"));
+        s.Run("click ПРЕДПРОСМОТР В МИРЕ");
+        PointAt(s, new Vector3(-10, 0, 30));
+        s.Run("key Return");
+        Assert.Equal(2, Pieces("wood_stair").Length);
+        Assert.Equal(47, Pieces("woodwall").Count(p => p.transform.position.z > 25f));
     }
 }

@@ -1,11 +1,177 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using UnityEngine;
 using Xunit;
 
 namespace ValheimCheatMenu.Tests
 {
+    [Collection("Host")]
     public class CreaturesTests
     {
+        private static Host.HostSession Open(string page, Host.HostSession s = null)
+        {
+            s ??= new Host.HostSession();
+            s.Run("key F6"); s.Run("click " + page + " 1"); s.Run("frames 3");
+            return s;
+        }
+
+        private static FieldInfo Field(string name) => typeof(Plugin).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private static List<string> Creatures(Host.HostSession s, string name) =>
+            s.Run("world").Split('\n').Where(l => l.StartsWith("character " + name) && !l.Contains(" dead")).ToList();
+
+        private static void Hit(string name, float damage)
+        {
+            foreach (Character c in Character.GetAllCharacters().Where(c => !(c is Player) && c.name.StartsWith(name)).ToList())
+            {
+                var hit = new HitData(); hit.m_damage.m_blunt = damage; c.Damage(hit);
+            }
+        }
+
+        [Fact]
+        public void SpawnPutsTheChosenCreaturesAheadAtStarsPlusOne()
+        {
+            var s = Open("Призыв существ");
+            s.Run("click Boar"); s.Run("click 2 ★"); s.Run("click +"); s.Run("click +");
+            s.Run("click ПРИЗВАТЬ СУЩЕСТВО");
+            var boars = Creatures(s, "Boar");
+            Assert.Equal(3, boars.Count);
+            Assert.All(boars, l => Assert.Contains("stars 2", l));
+            Assert.All(Character.GetAllCharacters().Where(c => !(c is Player)), c => Assert.InRange(c.transform.position.z, 1.9f, 6.1f));
+            Field("_spawnCountText").SetValue(s.Plugin, "0");
+            s.Run("click ПРИЗВАТЬ СУЩЕСТВО");
+            Assert.Contains("Количество должно быть от 1 до 20", s.Run("screen"));
+            Assert.Equal(3, Creatures(s, "Boar").Count);
+        }
+
+        [Fact]
+        public void WavesAdvanceWhenARoundDiesShowTheHudAndKeepPresets()
+        {
+            var s = Open("Волны врагов");
+            s.Run("click ТОЧКА ПЕРЕД"); s.Run("click НАЧАТЬ ВОЛНЫ");
+            Assert.Contains("Добавь 1–8 видов", s.Run("screen"));
+            s.Run("click Boar"); s.Run("click НАЧАТЬ ВОЛНЫ"); s.Run("frames 5");
+            Assert.Single(Creatures(s, "Boar"));
+            Assert.Contains("Раунд 1/5 · Осталось: 1", s.Run("screen"));
+            Hit("Boar", 1e6f); s.Run("frames 2");
+            Assert.Contains("Перерыв", s.Run("screen"));
+            s.Run("click СЛЕДУЮЩАЯ ВОЛНА"); s.Run("frames 30");
+            Assert.Equal(2, Creatures(s, "Boar").Count);
+            Assert.Contains("Раунд 2/5", s.Run("screen"));
+            s.Run("click ОСТАНОВИТЬ И ОСТАВИТЬ"); s.Run("click СОХРАНИТЬ НАБОР");
+            Assert.Contains("WavePresets = 1|", s.Run("config"));
+
+            var r = Open("Волны врагов", s.Restart());
+            r.Run("click Новый набор");
+            Assert.Contains("Количество: 1", r.Run("screen"));
+            r.Run("click ×");
+            Assert.Contains("WavePresets = " + System.Environment.NewLine, r.Run("config"));
+        }
+
+        [Fact]
+        public void AiOrdersHoldThroughTheGameAiAndResetRestoresThem()
+        {
+            var s = Open("Призыв существ");
+            s.Run("click Boar"); s.Run("click +"); s.Run("click ПРИЗВАТЬ СУЩЕСТВО");
+            s.Run("click Команды ИИ 1"); s.Run("frames 70");
+            Assert.All(Creatures(s, "Boar"), l => Assert.Contains("alerted True target Player", l));
+            s.Run("click МИРНЫЙ РЕЖИМ"); s.Run("frames 2");
+            Assert.Contains("Выбери существо в прицеле", s.Run("screen"));
+            Assert.All(Creatures(s, "Boar"), l => Assert.Contains("alerted True target Player", l));
+            s.Run("click Применять ко всем");
+
+            s.Run("click МИРНЫЙ РЕЖИМ"); s.Run("frames 70");
+            Assert.All(Creatures(s, "Boar"), l => Assert.Contains("alerted False target - follow -", l));
+            s.Run("click ЦЕЛЬ 1"); s.Run("click АТАКОВАТЬ ВЫБРАННУЮ ЦЕЛЬ"); s.Run("frames 5");
+            Assert.Single(Creatures(s, "Boar"), l => l.Contains("alerted True target Boar"));
+            s.Run("click АГРЕССИЯ КО МНЕ"); s.Run("frames 5");
+            Assert.All(Creatures(s, "Boar"), l => Assert.Contains("alerted True target Player", l));
+
+            Player.m_localPlayer.transform.position = new Vector3(0f, 0f, -20f);
+            s.Run("click СЛЕДОВАТЬ ЗА МНОЙ"); s.Run("frames 120");
+            Assert.All(Character.GetAllCharacters().Where(c => !(c is Player)), c => Assert.True(c.transform.position.z < 0f));
+            s.Run("click ОСТАНОВИТЬСЯ"); s.Run("frames 2");
+            var held = Character.GetAllCharacters().Where(c => !(c is Player)).Select(c => c.transform.position).ToList();
+            Player.m_localPlayer.transform.position = new Vector3(0f, 0f, 20f); s.Run("frames 60");
+            Assert.Equal(held, Character.GetAllCharacters().Where(c => !(c is Player)).Select(c => c.transform.position).ToList());
+            Assert.All(Creatures(s, "Boar"), l => Assert.Contains("alerted False target -", l));
+
+            s.Run("click СБРОСИТЬ ВСЕ КОМАНДЫ ИИ"); s.Run("frames 1");
+            Assert.All(Creatures(s, "Boar"), l => Assert.Contains("alerted True target Player", l));
+            Vector3 boar = Character.GetAllCharacters().First(c => !(c is Player)).transform.position;
+            s.Run($"aim {boar.x} {boar.y + 0.5f} {boar.z}"); s.Run("click ВЫБРАТЬ ПОД ПРИЦЕЛОМ");
+            Assert.Contains("Выбрано: Boar", s.Run("screen"));
+        }
+        [Fact]
+        public void BossTemplatesSaveReloadAndDeleteAndAnEmptyNameIsRefused()
+        {
+            var s = Open("Свои боссы");
+            s.Run("click Boar");
+            var draft = (CustomBossSpec)Field("_bossDraft").GetValue(s.Plugin);
+            draft.Name = "";
+            s.Run("click СОХРАНИТЬ ШАБЛОН");
+            Assert.Contains("Проверь настройки", s.Run("screen"));
+            Assert.DoesNotContain("CustomBossTemplates = 4|", s.Run("config"));
+            draft.Name = "Вождь";
+            s.Run("click СОХРАНИТЬ ШАБЛОН");
+            Assert.Contains("CustomBossTemplates = 4|", s.Run("config"));
+
+            var r = Open("Свои боссы", s.Restart());
+            r.Run("click Вождь");
+            Assert.Equal("Вождь", ((CustomBossSpec)Field("_bossDraft").GetValue(r.Plugin)).Name);
+            r.Run("click × 1");
+            Assert.DoesNotContain("Button     Вождь", r.Run("screen"));
+            Assert.Contains("CustomBossTemplates = " + System.Environment.NewLine, r.Run("config"));
+        }
+
+        [Fact]
+        public void SummonedBossFightsInPhasesPlaysMusicAndDropsItsRewards()
+        {
+            var s = new Host.HostSession();
+            ZNetScene.instance.GetPrefab("Eikthyr").GetComponent<Character>().m_bossEvent = "boss_eikthyr";
+            RandEventSystem.instance.m_events.Add(new RandEventSystem.RandomEvent { m_name = "boss_eikthyr", m_forceMusic = "boss music" });
+            Open("Свои боссы", s);
+            s.Run("click Boar"); s.Run("click Wood");
+            var draft = (CustomBossSpec)Field("_bossDraft").GetValue(s.Plugin);
+            draft.Name = "Вождь"; draft.Size = 2f; draft.KeepBaseDrops = false;
+            draft.PhasesEnabled = true; draft.HelperPrefab = "Greyling";
+            s.Run("click ПРИЗВАТЬ БОССА"); s.Run("frames 320");
+            string boss = Assert.Single(Creatures(s, "Boar"));
+            Assert.Contains("(Вождь)", boss);
+            Assert.Contains("health 1000/1000", boss);
+            Assert.Contains("scale 2", boss);
+            Assert.Equal("boss music", RandEventSystem.instance.m_currentMusic);
+            Hit("Boar", 500f); s.Run("frames 40");
+            Assert.Equal(3, Creatures(s, "Greyling").Count);
+            Assert.All(Creatures(s, "Greyling"), l => Assert.DoesNotContain("target Boar", l));
+            Hit("Boar", 1e6f); s.Run("frames 5");
+            Assert.Contains("drop $item_wood x1", s.Run("world"));
+            Assert.DoesNotContain("$item_trophyboar", s.Run("world"));
+        }
+
+        [Fact]
+        public void FreeCameraFliesPhotoModeHidesTheHudAndEscapeRestores()
+        {
+            var s = Open("Камера");
+            s.Run("click ВКЛЮЧИТЬ СВОБОДНУЮ КАМЕРУ");
+            Assert.DoesNotContain("МЕНЮ ИНСТРУМЕНТОВ", s.Run("screen"));
+            Vector3 before = GameCamera.instance.transform.position;
+            Field("_cameraFov").SetValue(s.Plugin, 90f);
+            s.Run("hold w 30");
+            Assert.True(GameCamera.instance.transform.position.z > before.z + 1f);
+            Assert.Contains("player Host at (0.00, 0.00, 0.00)", s.Run("world"));
+            Assert.Contains("fov 90", s.Run("world"));
+            s.Run("key esc"); s.Run("frames 2");
+            Assert.Contains("fov 65", s.Run("world"));
+
+            s.Run("key F6"); s.Run("click СКРЫТЬ HUD И МЕНЮ"); s.Run("frames 2");
+            Assert.Contains("hud hidden", s.Run("world"));
+            Assert.DoesNotContain("МЕНЮ ИНСТРУМЕНТОВ", s.Run("screen"));
+            s.Run("key esc"); s.Run("frames 2");
+            Assert.Contains("hud shown", s.Run("world"));
+        }
+
         private static WavePlan Plan(params (string prefab, int count, int stars)[] entries)
         {
             var plan = new WavePlan();

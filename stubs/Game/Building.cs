@@ -32,6 +32,7 @@ public class Piece : StaticTarget
 
     private void Awake()
     {
+        s_allPieces.RemoveAll(p => p == null);
         s_allPieces.Add(this);
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid())
@@ -112,6 +113,7 @@ public class WearNTear : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
+        s_allInstances.RemoveAll(w => w == null);
         s_allInstances.Add(this);
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
@@ -311,6 +313,7 @@ public class PrivateArea : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
+        s_allAreas.RemoveAll(a => a == null);
         s_allAreas.Add(this);
         if (m_nview != null && m_nview.IsValid() && !m_nview.GetZDO().m_ints.ContainsKey(ZDOVars.s_enabled)) m_nview.GetZDO().Set(ZDOVars.s_enabled, true);
     }

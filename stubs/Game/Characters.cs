@@ -600,17 +600,12 @@ public class Projectile : MonoBehaviour, IProjectile
 }
 
 /// <summary>A fixed thing that creatures may attack (pieces are static targets).</summary>
-public class StaticTarget : MonoBehaviour
-{
-    public bool m_primaryTarget, m_randomTarget = true;
-    public Vector3 GetCenter() => transform.position;
-}
+public class StaticTarget : MonoBehaviour { }
 
 /// <summary>Creature AI: senses targets, stays alerted, follows and attacks. UpdateAI runs every frame.</summary>
 public class BaseAI : MonoBehaviour
 {
-    private static readonly List<BaseAI> s_instances = new List<BaseAI>();
-    public float m_viewRange = 30f, m_hearRange = 20f, m_alertRange = 9999f;
+    public float m_viewRange = 30f, m_hearRange = 20f;
     protected Character m_character;
     protected ZNetView m_nview;
     private bool m_alerted;
@@ -620,11 +615,7 @@ public class BaseAI : MonoBehaviour
     {
         m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
-        s_instances.Add(this);
     }
-
-    protected virtual void OnDestroy() { s_instances.Remove(this); }
-    public static List<BaseAI> GetAllInstances() => s_instances;
 
     private void Update()
     {

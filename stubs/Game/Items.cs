@@ -76,6 +76,7 @@ public class ItemDrop : MonoBehaviour
             ZDO zdo = m_nview.GetZDO();
             if (zdo.m_ints.ContainsKey(s_stackKey)) LoadFromZDO(zdo); else SaveToZDO(zdo);
         }
+        s_instances.RemoveAll(d => d == null);
         s_instances.Add(this);
     }
 

@@ -207,14 +207,6 @@ public class ZNetView : MonoBehaviour
         if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
     }
 
-    /// <summary>Gives an existing ZDO to this view (as when a saved object is loaded).</summary>
-    public void SetZDO(ZDO zdo)
-    {
-        if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
-        m_zdo = zdo;
-        if (zdo != null) ZNetScene.instance?.AddInstance(zdo, this);
-    }
-
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
@@ -224,7 +216,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
 
     /// <summary>Runs the named RPC at once (this process is every peer); unknown names do nothing.</summary>
     public void InvokeRPC(long targetID, string method, params object[] parameters)
@@ -233,7 +224,9 @@ public class ZNetView : MonoBehaviour
         var args = new object[1 + (parameters?.Length ?? 0)];
         args[0] = ZDOMan.instance.GetSessionID();
         parameters?.CopyTo(args, 1);
-        f.DynamicInvoke(args);
+        try { f.DynamicInvoke(args); }
+        catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null)
+        { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
     }
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);

@@ -1,14 +1,17 @@
 // Stand-in for the Unity engine: the frame driver that a host or a test uses instead of the engine's player loop, and
-// Time, Input, KeyCode, Cursor, Screen, Application, Debug, Resources, SceneManager.
+// Time, Input, KeyCode, Cursor, Screen, Application, Debug, Resources.
 //
 // UnityEngine.StubEngine API:
-//   Reset()                     drop every object (they then compare equal to null, no callbacks run), behaviours, invokes,
-//                               coroutines, input, time, GUI focus, Physics.StubRaycasters; screen back to 1920x1080.
+//   Reset()                     unload the scene as the engine does: every game object is destroyed at once (OnDisable,
+//                               OnDestroy; an exception there is logged), every other object is dropped (all compare equal
+//                               to null); behaviours, invokes, coroutines, input, time, GUI focus, Physics.StubRaycasters
+//                               are cleared; screen back to 1920x1080
+//                               (Screen.SetResolution(w, h, true) changes it).
 //   Frame(float dt = 1/60)      one frame: Time advances (deltaTime = dt * timeScale); queued input is applied; Start() of
 //                               behaviours that have not started; Update() of every live enabled MonoBehaviour whose game
 //                               object is activeInHierarchy (creation order); due Invoke/InvokeRepeating calls; coroutines
-//                               (yield null = next frame, WaitForSeconds on Time.time, WaitForSecondsRealtime, WaitUntil,
-//                               WaitWhile, nested IEnumerator/Coroutine, WaitForEndOfFrame = next frame); LateUpdate();
+//                               (yield null or any other value = next frame, WaitForSeconds on Time.time, a nested
+//                               IEnumerator runs at once, a Coroutine is awaited); LateUpdate();
 //                               OnGUI() passes: Layout, then one pass per input event of the frame (KeyDown/KeyUp,
 //                               MouseDown/MouseUp, ScrollWheel), then Repaint; then Destroy() processing (OnDisable,
 //                               OnDestroy) and the one-frame input (GetKeyDown/Up, button down/up, scroll, typed text) ends.
@@ -39,7 +42,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 
@@ -64,6 +66,9 @@ namespace UnityEngine
 
         public static void Reset()
         {
+            foreach (var o in Object.Live.ToArray())
+                if (o is GameObject g && g.transform.parent == null)
+                    try { Object.DestroyNow(g); } catch (Exception e) { Debug.LogException(e); }
             foreach (var o in Object.Live.ToArray()) o._destroyed = true;
             Object.Live.Clear(); Behaviours.Clear(); PendingDestroy.Clear(); Invokes.Clear(); Coroutines.Clear();
             s_pressQueue.Clear(); s_heldFrames.Clear(); s_later.Clear(); s_releaseNext.Clear(); s_queuedEvents.Clear(); s_frameEvents.Clear(); s_typed = ""; s_scroll = Vector2.zero;
@@ -205,7 +210,6 @@ namespace UnityEngine
                 {
                     case WaitForSeconds w: co.WaitUntilTime = Time.time + w.Seconds; return;
                     case Coroutine c: if (!c.Done) { co.WaitFor = c; return; } break;
-                    case CustomYieldInstruction y: if (y.keepWaiting) { co.Stack.Push(y); return; } break;
                     case IEnumerator e: co.Stack.Push(e); break;
                     default: return;
                 }
@@ -259,11 +263,6 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static double timeAsDouble => time;
-        public static float timeSinceLevelLoad => time;
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedTime => time;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
@@ -284,26 +283,19 @@ namespace UnityEngine
         internal static EventModifiers Modifiers =>
             (GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0) |
             (GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0) |
-            (GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0) |
-            (GetKey(KeyCode.LeftCommand) || GetKey(KeyCode.RightCommand) ? EventModifiers.Command : 0);
+            (GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
         public static bool GetKey(string name) => GetKey(KeyFromName(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(KeyFromName(name));
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => new Vector3(GuiMouse.x, Screen.height - GuiMouse.y, 0f);
         public static Vector2 mouseScrollDelta => Scroll;
-        public static bool mousePresent => true;
         public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
         public static string inputString => Typed;
-        public static string compositionString => "";
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
         public static float GetAxis(string axisName)
         {
             switch (axisName)
@@ -358,87 +350,32 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
+        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
     public static class Application
     {
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
-        public static bool isBatchMode => false;
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static string dataPath => Path.Combine(Directory.GetCurrentDirectory(), "game_Data");
-        public static string persistentDataPath => Path.Combine(Directory.GetCurrentDirectory(), "persistent");
-        public static string version => "1.0";
-        public static string unityVersion => "2022.3";
-        public static string productName => "Game";
-        public static int targetFrameRate { get; set; } = -1;
-        public static void Quit() { }
-        public static void OpenURL(string url) { }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
     public static class Debug
     {
-        public static bool isDebugBuild => false;
         static void Write(string level, object message) => System.Console.WriteLine("[" + level + "] " + message);
         public static void Log(object message) => Write("Log", message);
-        public static void Log(object message, Object context) => Write("Log", message);
         public static void LogWarning(object message) => Write("Warning", message);
-        public static void LogWarning(object message, Object context) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
-        public static void LogError(object message, Object context) => Write("Error", message);
         public static void LogException(Exception e) => Write("Exception", e);
-        public static void LogException(Exception e, Object context) => Write("Exception", e);
-        public static void LogFormat(string format, params object[] args) => Write("Log", string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write("Warning", string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write("Error", string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
     }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().Where(o => !o._destroyed).ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live.Where(o => type.IsInstanceOfType(o) && !o._destroyed).ToArray();
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
     }
-}
-
-namespace UnityEngine.Events
-{
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
-    public struct Scene
-    {
-        public string name => "main";
-        public int buildIndex => 0;
-        public bool isLoaded => true;
-        public bool IsValid() => true;
-        public GameObject[] GetRootGameObjects() =>
-            Object.Live.OfType<GameObject>().Where(g => !g._destroyed && g.transform.parent == null && !g.IsAsset).ToArray();
-        public static bool operator ==(Scene a, Scene b) => true;
-        public static bool operator !=(Scene a, Scene b) => false;
-        public override bool Equals(object o) => o is Scene;
-        public override int GetHashCode() => 1;
-    }
-    public static class SceneManager
-    {
-        public static int sceneCount => 1;
-        public static Scene GetActiveScene() => new Scene();
-#pragma warning disable CS0067
-        public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event Events.UnityAction<Scene> sceneUnloaded;
-#pragma warning restore CS0067
-    }
+    // the plug-in imports this namespace and uses nothing from it
+    public struct Scene { }
 }

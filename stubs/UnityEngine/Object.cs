@@ -4,8 +4,8 @@
 //   (StubEngine.Frame), DestroyImmediate at once; OnDisable/OnDestroy run then.
 // - AddComponent runs Awake and OnEnable at once when the game object is active in the hierarchy (otherwise on activation).
 // - Instantiate clones a game object with its children and components. Component fields are copied as the engine's
-//   serializer would: public or [SerializeField] fields (all fields of engine stand-in components), arrays and lists
-//   copied, [Serializable] classes copied member-wise, references into the cloned hierarchy remapped; other fields keep
+//   serializer would: public or [SerializeField] fields (all fields of engine stand-in components); arrays, lists and
+//   plain classes (not System types) copied deeply, references into the cloned hierarchy remapped; other fields keep
 //   the values the component's constructor gives. Awake/OnEnable then run on the clone.
 // - Prefabs: StubEngine.NewPrefab/MarkPrefab make a game object an asset: not active in the hierarchy (no messages, no
 //   physics, not found by FindObjectsOfType), found by Resources.FindObjectsOfTypeAll; its clones are live objects.
@@ -19,15 +19,8 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum Space { World, Self }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 
     public class Object
     {
@@ -58,7 +51,6 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { }
 
         internal static void DestroyNow(Object obj)
         {
@@ -76,7 +68,7 @@ namespace UnityEngine
         }
         internal void MarkDestroyed() { _destroyed = true; Live.Remove(this); }
 
-        // member-wise copy for assets (materials, meshes, textures, skins); game objects are cloned in CloneGameObject
+        // member-wise copy for assets (materials, meshes, textures, skins); game objects are cloned by CloneTree
         protected internal virtual Object StubClone() { var o = (Object)MemberwiseClone(); o._id = ++s_nextId; o._destroyed = false; Live.Add(o); return o; }
 
         public static Object Instantiate(Object original) => Clone(original, null, false, null);
@@ -96,8 +88,7 @@ namespace UnityEngine
             GameObject src = original is GameObject g ? g : original is Component c ? c.gameObject : null;
             if (src == null) { var copy = original.StubClone(); copy.name = original.name + "(Clone)"; return copy; }
             var map = new Dictionary<Object, Object>();
-            var created = new List<Component>();
-            var root = CloneTree(src, map, created);
+            var root = CloneTree(src, map);
             root.name = src.name + "(Clone)";
             Transform st = src.transform, rt = root.transform;
             if (parent != null) rt.SetParent(parent, false);
@@ -109,7 +100,7 @@ namespace UnityEngine
             return original is GameObject ? root : map[original];
         }
 
-        static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map, List<Component> created)
+        static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
             var go = new GameObject(src.name) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
             go._active = src._active;
@@ -118,13 +109,13 @@ namespace UnityEngine
             t._localPosition = st._localPosition; t._localRotation = st._localRotation; t._localScale = st._localScale;
             foreach (var c in src._components)
             {
-                if (c is Transform) continue;
+                if (c is Transform || c._destroyed) continue;
                 var nc = (Component)Activator.CreateInstance(c.GetType(), true);
-                nc._gameObject = go; go._components.Add(nc); map[c] = nc; created.Add(nc);
+                nc._gameObject = go; go._components.Add(nc); map[c] = nc;
             }
             foreach (var child in st._children)
             {
-                var cg = CloneTree(child.gameObject, map, created);
+                var cg = CloneTree(child.gameObject, map);
                 cg.transform._parent = t; t._children.Add(cg.transform);
             }
             return go;
@@ -176,13 +167,8 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
         public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive) =>
             Live.Where(o => type.IsInstanceOfType(o) && !o._destroyed && InScene(o, includeInactive)).ToArray();
@@ -191,9 +177,7 @@ namespace UnityEngine
         {
             GameObject go = o is GameObject g ? g : o is Component c ? c.gameObject : null;
             if (go == null) return false;
-            if (go.IsAsset) return false;
-            if (!includeInactive && !go.activeInHierarchy) return false;
-            return includeInactive || !(o is Behaviour b) || b.enabled;
+            return !go.IsAsset && (includeInactive || go.activeInHierarchy);
         }
     }
 
@@ -210,7 +194,6 @@ namespace UnityEngine
         readonly Transform _transform;
         public int layer;
         string _tag = "Untagged";
-        public bool isStatic;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; _transform = new Transform(); _transform._gameObject = this; _components.Add(_transform); }
@@ -223,7 +206,6 @@ namespace UnityEngine
         public bool activeSelf => _active;
         public bool activeInHierarchy => !_destroyed && _active && !_stubAsset && (_transform._parent == null || _transform._parent.gameObject.activeInHierarchy);
         internal bool IsAsset => _stubAsset || (_transform._parent != null && _transform._parent.gameObject.IsAsset);
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public void SetActive(bool value)
         {
@@ -240,7 +222,7 @@ namespace UnityEngine
             foreach (var c in _components.ToArray())
             {
                 if (c._destroyed) continue;
-                if (on) c.Wake(); else if (c is Behaviour b && b._enabled) { c.Send("OnDisable"); if (c is MonoBehaviour mb) mb.StopAllCoroutines(); }
+                if (on) c.Wake(); else if (c._stubAwoken && c is Behaviour b && b._enabled) { c.Send("OnDisable"); if (c is MonoBehaviour mb) mb.StopAllCoroutines(); }
             }
             foreach (var child in _transform._children.ToArray())
                 if (child.gameObject._active && !child.gameObject._destroyed) child.gameObject.Activate(on);
@@ -259,10 +241,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in _components) if (c is T t && !c._destroyed) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in _components) if (type.IsInstanceOfType(c) && !c._destroyed) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in _components) if (c.GetType().Name == type && !c._destroyed) return c; return null; }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => _components.Where(c => !c._destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => _components.Where(c => !c._destroyed && type.IsInstanceOfType(c)).ToArray();
 
         IEnumerable<GameObject> Descendants(bool includeInactive)
@@ -274,11 +254,8 @@ namespace UnityEngine
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { foreach (var g in Descendants(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) { foreach (var g in Descendants(includeInactive)) { var c = g.GetComponent(type); if (c != null) return c; } return null; }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Descendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Descendants(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
 
         IEnumerable<GameObject> Ancestors(bool includeInactive)
@@ -288,16 +265,7 @@ namespace UnityEngine
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) { foreach (var g in Ancestors(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public Component GetComponentInParent(Type type, bool includeInactive = false) { foreach (var g in Ancestors(includeInactive)) { var c = g.GetComponent(type); if (c != null) return c; } return null; }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
-        public void SendMessage(string method) => SendMessage(method, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string method, object value) => SendMessage(method, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string method, object value, SendMessageOptions options)
-        {
-            foreach (var c in _components.ToArray()) if (c is MonoBehaviour) c.Send(method, value);
-        }
 
         public static GameObject Find(string name)
         {
@@ -307,27 +275,7 @@ namespace UnityEngine
             return null;
         }
         string Path() => _transform._parent == null ? name : _transform._parent.gameObject.Path() + "/" + name;
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Live.OfType<GameObject>().Where(g => !g._destroyed && g.activeInHierarchy && g.tag == tag).ToArray();
 
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            var mesh = new Mesh { name = type.ToString() };
-            mesh.bounds = new Bounds(Vector3.zero, type == PrimitiveType.Plane ? new Vector3(10, 0, 10) : type == PrimitiveType.Quad ? new Vector3(1, 1, 0) : type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(1, 2, 1) : Vector3.one);
-            go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>();
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
-            }
-            return go;
-        }
     }
 
     public class Component : Object
@@ -342,20 +290,14 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInChildren(includeInactive, results);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => _gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => _gameObject.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => _gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => _gameObject.SendMessage(method, value, options);
 
         internal void Wake()
         {
@@ -392,9 +334,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool _stubStarted;
-        public bool useGUILayout = true;
         public MonoBehaviour() { StubEngine.Behaviours.Add(this); }
-        public static void print(object message) => Debug.Log(message);
 
         public void Invoke(string methodName, float time) => StubEngine.Invokes.Add(new StubEngine.InvokeEntry { Target = this, Method = methodName, Due = Time.time + time, Repeat = -1 });
         public void InvokeRepeating(string methodName, float time, float repeatRate) => StubEngine.Invokes.Add(new StubEngine.InvokeEntry { Target = this, Method = methodName, Due = Time.time + time, Repeat = repeatRate });
@@ -404,7 +344,6 @@ namespace UnityEngine
         public bool IsInvoking(string methodName) => StubEngine.Invokes.Any(i => i.Target == (object)this && i.Method == methodName);
 
         public Coroutine StartCoroutine(IEnumerator routine) => StubEngine.Start(this, routine);
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)Send(methodName));
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in StubEngine.Coroutines.ToArray()) if (c.Owner == (object)this && c.Root == routine) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in StubEngine.Coroutines.ToArray()) if (c.Owner == (object)this) c.Stop(); }
@@ -416,19 +355,13 @@ namespace UnityEngine
         internal readonly List<Transform> _children = new List<Transform>();
         internal Vector3 _localPosition, _localScale = Vector3.one;
         internal Quaternion _localRotation = Quaternion.identity;
-        public bool hasChanged = true;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (_parent == null) return; _parent._children.Remove(this); _parent._children.Insert(Math.Clamp(i, 0, _parent._children.Count), this); }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null, true); }
         public Transform Find(string n)
         {
             var t = this;
@@ -452,14 +385,12 @@ namespace UnityEngine
             if (worldPositionStays) { position = pos; rotation = rot; localScale = _parent == null ? scale : Div(scale, _parent.lossyScale); }
             bool now = gameObject.activeInHierarchy;
             if (was != now) gameObject.Activate(now);
-            hasChanged = true;
         }
         static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(b.x == 0 ? 0 : a.x / b.x, b.y == 0 ? 0 : a.y / b.y, b.z == 0 ? 0 : a.z / b.z);
 
-        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => _localRotation; set { _localRotation = value.normalized; hasChanged = true; } }
-        public Vector3 localScale { get => _localScale; set { _localScale = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
+        public Vector3 localScale { get => _localScale; set => _localScale = value; }
         public Vector3 position
         {
             get => _parent == null ? _localPosition : _parent.TransformPoint(_localPosition);
@@ -480,58 +411,26 @@ namespace UnityEngine
         Matrix4x4 LocalMatrix => Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
         public Vector3 TransformPoint(Vector3 p)
         {
             var q = _localPosition + _localRotation * Vector3.Scale(_localScale, p);
             return _parent == null ? q : _parent.TransformPoint(q);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var q = _parent == null ? p : _parent.InverseTransformPoint(p);
             return Div(Quaternion.Inverse(_localRotation) * (q - _localPosition), _localScale);
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
         public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-        public void Translate(Vector3 t) => Translate(t, Space.Self);
-        public void Translate(Vector3 t, Space space) => position += space == Space.Self ? TransformDirection(t) : t;
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
-        public void Rotate(Vector3 euler, Space space) { var q = Quaternion.Euler(euler); if (space == Space.Self) localRotation = _localRotation * q; else rotation = q * rotation; }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle, Space space = Space.Self) { var q = Quaternion.AngleAxis(angle, axis); if (space == Space.Self) localRotation = _localRotation * q; else rotation = q * rotation; }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle) { var q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp); }
     }
 
     public class YieldInstruction { }
     public class WaitForSeconds : YieldInstruction { internal float Seconds; public WaitForSeconds(float seconds) { Seconds = seconds; } }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float _until;
-        public WaitForSecondsRealtime(float time) { _until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < _until;
-    }
-    public class WaitForEndOfFrame : YieldInstruction { }
-    public class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> _p; public WaitUntil(Func<bool> predicate) { _p = predicate; } public override bool keepWaiting => !_p(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> _p; public WaitWhile(Func<bool> predicate) { _p = predicate; } public override bool keepWaiting => _p(); }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour Owner;

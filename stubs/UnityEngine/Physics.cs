@@ -5,7 +5,7 @@
 // Physics.StubRaycasters: extra ray casters the game stand-in adds (e.g. for its terrain): Func<Ray, float maxDistance,
 // RaycastHit?>. Their hit passes the layer mask by its collider's layer, or by the "terrain" layer when it has no collider.
 // The fixed layer table: 0 Default, 1 TransparentFX, 2 Ignore Raycast, 4 Water, 5 UI, 8 character, 9 piece, 10 terrain,
-// 11 item, 12 static_solid, 13 vehicle.
+// 11 item.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,15 +13,13 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
     public struct LayerMask
     {
         static readonly string[] Names = new string[32];
         static LayerMask()
         {
-            string[] table = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, "character", "piece", "terrain", "item", "static_solid", "vehicle" };
+            string[] table = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, "character", "piece", "terrain", "item" };
             Array.Copy(table, Names, table.Length);
         }
         public int value;
@@ -45,17 +43,12 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform { get => _transform != null ? _transform : collider != null ? collider.transform : null; set => _transform = value; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public int triangleIndex { get; set; }
-        public Vector2 textureCoord { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
     }
 
     public class Collider : Component
     {
         public bool enabled = true;
         public bool isTrigger;
-        public PhysicMaterial sharedMaterial, material;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         internal virtual bool LocalBox(out Vector3 center, out Vector3 size) { center = Vector3.zero; size = Vector3.zero; return false; }
         public Bounds bounds
@@ -96,11 +89,8 @@ namespace UnityEngine
             return true;
         }
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Hit(ray, maxDistance, 0f, out hitInfo);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
-    public class PhysicMaterial : Object { public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness; }
 
     public class BoxCollider : Collider
     {
@@ -149,30 +139,15 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true, detectCollisions = true;
-        public float mass = 1f, drag, angularDrag = 0.05f;
-        public Vector3 velocity, angularVelocity, centerOfMass;
-        public RigidbodyConstraints constraints;
-        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            velocity += mode switch { ForceMode.Impulse => force / mass, ForceMode.VelocityChange => force, ForceMode.Acceleration => force * Time.fixedDeltaTime, _ => force * Time.fixedDeltaTime / mass };
-        }
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public bool IsSleeping() => velocity == Vector3.zero && angularVelocity == Vector3.zero;
+        public bool isKinematic, useGravity = true;
+        public float mass = 1f;
+        public Vector3 velocity;
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static readonly List<Func<Ray, float, RaycastHit?>> StubRaycasters = new List<Func<Ray, float, RaycastHit?>>();
-        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers = true;
         public static void SyncTransforms() { }
 
@@ -207,23 +182,8 @@ namespace UnityEngine
             Raycast(ray, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction);
-            int n = Math.Min(hits.Count, results.Length);
-            hits.CopyTo(0, results, 0, n);
-            return n;
-        }
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(new Ray(start, end - start), out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var hits = Cast(ray, radius, maxDistance, layerMask, queryTriggerInteraction);
@@ -232,8 +192,6 @@ namespace UnityEngine
         }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             SphereCast(new Ray(origin, direction), radius, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Cast(ray, radius, maxDistance, layerMask, queryTriggerInteraction).ToArray();
 
         static bool Overlaps(Collider c, Vector3 p, float r)
         {
@@ -242,21 +200,5 @@ namespace UnityEngine
         }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Colliders(layerMask, queryTriggerInteraction).Where(c => Overlaps(c, position, radius)).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var all = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
-            int n = Math.Min(all.Length, results.Length);
-            Array.Copy(all, results, n);
-            return n;
-        }
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var box = new Bounds(center, Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(center + (orientation.w == 0 && orientation.x == 0 && orientation.y == 0 && orientation.z == 0 ? Quaternion.identity : orientation) * Vector3.Scale(halfExtents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-            return Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(box)).ToArray();
-        }
     }
 }
