@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -309,6 +308,9 @@ public partial class Plugin
         _playerThumbStyle = MenuStyle(_menuSkin.horizontalSliderThumb, _playerHandleTexture, MenuText, _menuFontSize);
         _playerThumbStyle.fixedWidth = _playerThumbStyle.fixedHeight = 18f;
         _pageSmall = MenuStyle(_menuSkin.label, null, MenuText, _menuFontSize - 2);
+        _workshopBadgeStyle = MenuStyle(_menuSkin.label, null, Color.white, _menuFontSize - 2);
+        _workshopBadgeStyle.alignment = TextAnchor.MiddleRight; _workshopBadgeStyle.fontStyle = FontStyle.Bold; _workshopBadgeStyle.wordWrap = false;
+        _spawnDangerStyle = MenuStyle(_menuSkin.label, null, new Color(1f, 0.45f, 0.35f), _menuFontSize);
     }
 
     /// <summary>
@@ -317,17 +319,11 @@ public partial class Plugin
     private void EnsureWorkshopTheme()
     {
         EnsurePlayerTheme();
-        if (_workshopThemeIcons != null && _workshopBadgeStyle != null && _workshopBadgeStyle.fontSize == _menuFontSize - 2) return;
-        if (_workshopThemeIcons == null)
-        {
-            Texture2D blank = MenuTexture(new Color(0.83f, 0.62f, 0.3f, 0.35f));
-            _workshopThemeIcons = Enumerable.Repeat(blank, 5).ToArray();
-            _worldHeadingIcons = Enumerable.Repeat(blank, 5).ToArray();
-            _spawnThemeIcons = Enumerable.Repeat(blank, 5).ToArray();
-        }
-        _workshopBadgeStyle = MenuStyle(_menuSkin.label, null, Color.white, _menuFontSize - 2);
-        _workshopBadgeStyle.alignment = TextAnchor.MiddleRight; _workshopBadgeStyle.fontStyle = FontStyle.Bold; _workshopBadgeStyle.wordWrap = false;
-        _spawnDangerStyle = MenuStyle(_menuSkin.label, null, new Color(1f, 0.45f, 0.35f), _menuFontSize);
+        if (_workshopThemeIcons != null) return;
+        Texture2D blank = MenuTexture(new Color(0.83f, 0.62f, 0.3f, 0.35f));
+        _workshopThemeIcons = Enumerable.Repeat(blank, 5).ToArray();
+        _worldHeadingIcons = Enumerable.Repeat(blank, 5).ToArray();
+        _spawnThemeIcons = Enumerable.Repeat(blank, 5).ToArray();
     }
 
     private void EnsureSpawnTheme() => EnsureWorkshopTheme();

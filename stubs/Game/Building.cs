@@ -1,6 +1,6 @@
 // Stand-in for the game's building: placed pieces with creator and build cost, their health and
 // support (WearNTear), doors, fuel devices (fire, smelter, oven, shield generator), wards
-// (PrivateArea), boss altars and the material override manager.
+// (PrivateArea) and boss altars.
 using System;
 using System.Collections.Generic;
 using System.Linq;

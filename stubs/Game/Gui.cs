@@ -1,5 +1,5 @@
 // Stand-in for the game's camera and interface singletons: the game camera (follow or free fly),
-// HUD, inventory window, map, messages, boss HUD, popups, input helpers and material overrides.
+// HUD, inventory window, map, messages, boss HUD, chat, console and popups, input helpers, material overrides.
 using System;
 using System.Collections.Generic;
 using System.Linq;
