@@ -80,7 +80,6 @@ public partial class Plugin
         if (_showWindow) { Cursor.lockState = CursorLockMode.None; Cursor.visible = true; }
         UpdateBuildingEditor();
         UpdateBuildingTools();
-        UpdateBuildingSelectionHighlight();
         FlushBaseSnapshotLinks();
         UpdateWaves();
         UpdateCreatures();
@@ -177,8 +176,6 @@ public partial class Plugin
         GUI.Box(window, GUIContent.none, _menuFrame);
         GUI.BeginGroup(window);
         GUI.Label(new Rect(22f, 10f, width - 220f, 40f), MenuLanguage.Text("МЕНЮ ИНСТРУМЕНТОВ"), _menuTitle);
-        if (GUI.Button(new Rect(width - 150f, 12f, 80f, 34f), MenuLanguage.English ? "RU" : "EN", _menuTab))
-            _interfaceLanguage.Value = MenuLanguage.English ? "Русский" : "English";
         if (GUI.Button(new Rect(width - 60f, 12f, 44f, 34f), "X", _menuTab)) SetMenuVisible(false);
         float navWidth = _menuWasCompact ? 190f : 240f, top = 58f, bodyHeight = height - top - 46f;
         Rect nav = new Rect(14f, top, navWidth, bodyHeight);

@@ -50,9 +50,11 @@ public class ShellTests
         Assert.False(MenuLanguage.English);
         Assert.Equal("Сначала войди в мир", MenuLanguage.Text("Сначала войди в мир"));
 
-        s.Run("click EN 1");
+        string file = System.IO.Path.Combine(s.WorkDir, "config", "com.valheimcheatmenu.local.cfg");
+        System.IO.File.WriteAllText(file, System.IO.File.ReadAllText(file).Replace("InterfaceLanguage = Русский", "InterfaceLanguage = English"));
+        s = s.Restart();
+        s.Run("key F6");
         Assert.True(MenuLanguage.English);
-        Assert.Contains("InterfaceLanguage = English", s.Run("config"));
         Assert.Contains("TOOLS MENU", s.Run("screen"));
         Assert.Equal("Enter a world first", MenuLanguage.Text("Сначала войди в мир"));
         Assert.Equal("Добро пожаловать", MenuLanguage.Text("Добро пожаловать"));
@@ -60,12 +62,5 @@ public class ShellTests
         Assert.Null(MenuLanguage.Text((string)null));
         GUIContent star = MenuLanguage.Text(new GUIContent("", "Добавить в избранное"));
         Assert.Equal(("", "Add to favourites"), (star.text, star.tooltip));
-
-        var restarted = s.Restart();
-        Assert.True(MenuLanguage.English);
-        restarted.Run("key F6");
-        restarted.Run("click RU 1");
-        Assert.False(MenuLanguage.English);
-        Assert.Equal("Добавить в избранное", MenuLanguage.Text(new GUIContent("", "Добавить в избранное")).tooltip);
     }
 }
