@@ -228,7 +228,6 @@ internal static class MenuLanguage
         ["Камера"] = "Camera",
         ["РАЗМЕЩЕНИЕ ЧЕРТЕЖА"] = "BLUEPRINT PLACEMENT",
         ["ВЫДЕЛЕНИЕ ДВУМЯ ТОЧКАМИ"] = "SELECTION BY TWO POINTS",
-        ["УДАЛИТЬ СНИМОК"] = "DELETE SNAPSHOT",
         ["WASD — полёт; E / пробел — вверх; Q / Ctrl — вниз. Мышь — обзор. F6 — меню. Escape — выход из режима камеры и фото. Скриншот — обычной клавишей Steam (по умолчанию F12). Персонаж остаётся в мире."] = "WASD — fly; E / Space — up; Q / Ctrl — down. Mouse — look. F6 — menu. Escape — leave camera and photo mode. Screenshot — with the usual Steam key (F12 by default). The character stays in the world.",
         ["Оружие"] = "Weapons",
         ["Броня"] = "Armour",

@@ -140,8 +140,6 @@ namespace ValheimCheatMenu
             // Updating is allowed only for a snapshot taken in the current world.
             GUI.enabled = wasEnabled && _buildingJob == null && selected != null && ZNet.instance != null && selected.World == ZNet.instance.GetWorldUID();
             if (WorldButton(new Rect(0, y, width, 42), "ОБНОВИТЬ СНИМОК ИЗ ВЫДЕЛЕНИЯ", false)) SaveBaseSnapshot(true);
-            y += 52; GUI.enabled = wasEnabled && _buildingJob == null && selected != null;
-            if (WorldButton(new Rect(0, y, width, 40), "УДАЛИТЬ СНИМОК", false)) DeleteBaseSnapshot(selected);
             y += 52; WaveSectionHeading(new Rect(0, y, width, 36), "ВОССТАНОВЛЕНИЕ ИЗ СНИМКА"); y += 44;
             BuildingText(new Rect(0, y, width, 58), selected == null ? "Выбери сохранённую базу слева" : selected.Shape.Name + " · " + selected.Shape.Pieces.Count + " деталей\nМесто: " + string.Join(" / ", selected.Origin.Select(n => n.ToString("0.#")))); y += 70;
             if (WorldButton(new Rect(0, y, width, 46), "ПРОВЕРИТЬ И ПОКАЗАТЬ НЕДОСТАЮЩЕЕ", false)) PrepareBaseRecovery(); y += 54;

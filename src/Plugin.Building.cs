@@ -109,18 +109,6 @@ public partial class Plugin : BaseUnityPlugin
         return true;
     }
 
-    /// <summary>Removes a snapshot from the library; the pieces in the world stay as they are.</summary>
-    private void DeleteBaseSnapshot(BaseSnapshot snapshot)
-    {
-        CancelEditPreview();
-        List<BaseSnapshot> before = _baseSnapshots.ToList();
-        _baseSnapshots.Remove(snapshot);
-        try { SaveBaseLibrary(); }
-        catch (Exception error) { _baseSnapshots = before; _baseStatus = "Снимок не удалён: " + error.Message; return; }
-        _baseSelectedId = null;
-        _baseStatus = "Снимок «" + snapshot.Shape.Name + "» удалён. Постройки в мире не изменены.";
-    }
-
     /// <summary>Writes the device's fuel level through its own SetFuel, so the game updates the device as it does itself.</summary>
     private void SetBuildingFuel(BuildingFuel target, ItemDrop fuel, float value)
     {

@@ -56,21 +56,4 @@ public partial class Plugin
     private float _terrainStrength = 0.5f;
     private string _terrainStatus = "Выбери режим и начни работу в мире.";
     private readonly List<TerrainUndo> _terrainStroke = new List<TerrainUndo>();
-
-    /// <summary>
-    /// The game's own paint operations (hoe, cultivator) clear the biome cover they paint over, so
-    /// their surface shows. The plug-in's own operations are told apart by OwnTerrainOperation:
-    /// the brush records its cover changes for undo, and the cover paint sets its cells itself.
-    /// </summary>
-    [HarmonyPatch(typeof(TerrainComp), "DoOperation")]
-    private static class GamePaintClearsCover
-    {
-        private static void Prefix(Vector3 __0, TerrainOp.Settings __2)
-        {
-            if (OwnTerrainOperation || !__2.m_paintCleared || __2.m_paintRadius <= 0f) return;
-            if (!CultivatorBiomePaint.TryPrepareBrushStamp(__0, __2.m_paintRadius, false, Heightmap.Biome.None, out CultivatorBiomePaint.BrushStamp stamp) || stamp == null) return;
-            CultivatorBiomePaint.ApplyBrushStamp(stamp);
-            CultivatorBiomePaint.FlushBrushChanges();
-        }
-    }
 }

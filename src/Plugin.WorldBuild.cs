@@ -226,7 +226,7 @@ public partial class Plugin : BaseUnityPlugin
         }
         if (!EditParse(_blueprintX, out float x) | !EditParse(_blueprintY, out float y) | !EditParse(_blueprintZ, out float z) | !EditParse(_blueprintYaw, out float yaw))
         { _blueprintStatus = "Смещение: от −50 до 50 м; угол: от −180° до 180°."; return; }
-        if (!BeginWorldBuildCamera(WorldBuildMode.PlaceAim)) { _blueprintStatus = "Свободная камера недоступна."; return; }
+        if (!BeginWorldBuildCamera(resume ? WorldBuildMode.PlaceAdjust : WorldBuildMode.PlaceAim)) { _blueprintStatus = "Свободная камера недоступна."; return; }
         RebuildWorldGhosts();
         _worldBasePivot = _worldPlacePivot = _blueprintAnchor + new Vector3(x, y, z);
         _worldBaseYaw = _worldPlaceYaw = yaw;

@@ -322,6 +322,9 @@ public class BuildingEditTests
         Assert.Contains("Стена · деталей: 5 / 200", s.Run("screen"));
         s.Run("click ПРЕДПРОСМОТР В МИРЕ");
         PointAt(s, new Vector3(0, 0, 20));
+        // The left mouse fixes the spot; a resumed placement keeps it.
+        s.Run("key mouse0"); s.Run("key F6"); s.Run("click ПРОДОЛЖИТЬ РАЗМЕЩЕНИЕ");
+        PointAt(s, new Vector3(0, 0, 40));
         s.Run("key Return");
         Assert.Equal(5, Pieces("woodwall").Count(p => p.transform.position.z > 19f));
         Assert.DoesNotContain(Pieces("woodwall"), p => p.transform.position == new Vector3(0, 0, 20));

@@ -250,7 +250,7 @@ public class BaseSnapshotJobTests
     }
 
     [Fact]
-    public void SaveUpdateAndDeleteASnapshot()
+    public void SaveAndUpdateASnapshot()
     {
         var s = SavedBase();
         Assert.Equal("Снимок «Дом» сохранён: 4 деталей. Пропущено: 0.", BuildingJobTests.Status(s, "_baseStatus"));
@@ -259,9 +259,6 @@ public class BaseSnapshotJobTests
         s.Run("click Постройки рядом"); s.Run("click СНЯТЬ ВЫДЕЛЕНИЕ"); s.Run("click Wood pole"); s.Run("click Снимки баз");
         s.Run("click ОБНОВИТЬ СНИМОК ИЗ ВЫДЕЛЕНИЯ");
         Assert.Contains("Дом 1 деталей", s.Run("screen"));
-        s.Run("click УДАЛИТЬ СНИМОК");
-        Assert.Contains("Снимков: 0 / 10", s.Run("screen"));
-        Assert.Contains("BaseSnapshots = \n", s.Run("config").Replace("\r", ""));
     }
 
     [Fact]
@@ -297,8 +294,7 @@ public class BaseSnapshotJobTests
         ZNet.instance.m_world = new World("Other", 9999);
         s.Run("frames 2");
         Assert.Contains("Дом 4 деталей · другой мир", s.Run("screen"));
-        s.Run("click ПРОВЕРИТЬ И ПОКАЗАТЬ НЕДОСТАЮЩЕЕ");
-        Assert.StartsWith("Снимок принадлежит другому миру.", BuildingJobTests.Status(s, "_baseStatus"));
+        Assert.False(StubEngine.LastRepaint.Single(c => c.Text == "ПРОВЕРИТЬ И ПОКАЗАТЬ НЕДОСТАЮЩЕЕ").Enabled);
     }
 }
 

@@ -274,20 +274,4 @@ public class TerrainJobTests
         s.Run("frames 20");
         Assert.Equal(Heightmap.GetBiomeColor(Heightmap.Biome.Swamp), Colors(far)[Vertex(new Vector3(Mathf.Round(far.x), 0f, Mathf.Round(far.z)))]);
     }
-
-    [Fact]
-    public void TheGamesOwnPaintClearsTheBiomeCoverUnderIt()
-    {
-        var s = Brush();
-        Vector3 point = UnderCursor();
-        Swatch(s, 1);
-        s.Run("key mouse0");
-        s.Run("frames 1");
-        var hoe = new GameObject("cultivate");
-        hoe.transform.position = point;
-        hoe.AddComponent<TerrainOp>().m_settings = new TerrainOp.Settings { m_paintType = TerrainModifier.PaintType.Cultivate, m_paintRadius = 20f };
-        s.Run("frames 2");
-        Assert.DoesNotContain("BiomeCover = 7001,", s.Run("config"));
-        Assert.Equal((Color32)Heightmap.m_paintMaskCultivated, Colors(point)[Vertex(point)]);
-    }
 }
