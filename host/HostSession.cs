@@ -53,6 +53,11 @@ namespace Host
                 case "type": StubEngine.Type(rest); StubEngine.Frame(); return "";
                 case "mouse": StubEngine.MoveMouse(float.Parse(words[1]), float.Parse(words[2])); StubEngine.Frame(); return "";
                 case "aim": World.Aim(new Vector3(float.Parse(words[1]), float.Parse(words[2]), float.Parse(words[3]))); StubEngine.Frame(); return "";
+                case "equip": case "unequip": return Equip(words[0].ToLowerInvariant() == "equip", rest);
+                case "piece": return ChoosePiece(rest);
+                case "drag": return Drag(rest);
+                case "scroll": StubEngine.Scroll(float.Parse(words[1]), float.Parse(words[2]), float.Parse(words[3])); StubEngine.Frame(); return "";
+                case "damage": return Damage(words[1], float.Parse(words[2]));
                 case "screen": return Screen();
                 case "world": return World.Describe();
                 case "config": return Config();
@@ -88,15 +93,66 @@ namespace Host
             return (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
         }
 
-        private static string Click(string text)
+        /// <summary>The last control whose text contains TEXT, or with "TEXT n" the n-th.</summary>
+        private static StubControl Find(string text)
         {
             int nth = 0;
             int space = text.LastIndexOf(' ');
             if (space > 0 && int.TryParse(text.Substring(space + 1), out int n)) { nth = n; text = text.Substring(0, space); }
             var hits = StubEngine.LastRepaint.Where(r => r.Text != null && r.Text.Contains(text)).ToList();
-            if (hits.Count == 0) return "no control with text: " + text + "\n";
-            var hit = nth > 0 ? hits[Math.Min(nth, hits.Count) - 1] : hits[hits.Count - 1];
+            if (hits.Count == 0) return null;
+            return nth > 0 ? hits[Math.Min(nth, hits.Count) - 1] : hits[hits.Count - 1];
+        }
+
+        private static string Click(string text)
+        {
+            StubControl hit = Find(text);
+            if (hit == null) return "no control with text: " + text + "\n";
             StubEngine.Click(hit.Rect.center.x, hit.Rect.center.y);
+            StubEngine.Frame();
+            return "";
+        }
+
+        private static string Drag(string text)
+        {
+            bool shift = text.EndsWith(" shift");
+            string[] ends = (shift ? text.Substring(0, text.Length - 6) : text).Split("->");
+            if (ends.Length != 2) return "drag FROM -> TO [shift]\n";
+            StubControl from = Find(ends[0].Trim()), to = Find(ends[1].Trim());
+            if (from == null || to == null) return "no control with text: " + (from == null ? ends[0] : ends[1]).Trim() + "\n";
+            if (shift) StubEngine.HoldKey(KeyCode.LeftShift, 4);
+            StubEngine.Drag(from.Rect.center.x, from.Rect.center.y, to.Rect.center.x, to.Rect.center.y);
+            for (int i = 0; i < 4; i++) StubEngine.Frame();
+            return "";
+        }
+
+        /// <summary>The local player puts an inventory item on or takes it off.</summary>
+        private string Equip(bool on, string prefab)
+        {
+            ItemDrop.ItemData item = World.Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+            if (item == null) return "no item in the inventory: " + prefab + "\n";
+            if (on) World.Player.EquipItem(item); else World.Player.UnequipItem(item);
+            StubEngine.Frame();
+            return "";
+        }
+
+        /// <summary>Chooses a piece of the held tool's table, as the build menu does.</summary>
+        private string ChoosePiece(string prefab)
+        {
+            int index = World.Player.m_buildPieces.FindIndex(p => p.name == prefab);
+            if (index < 0) return "no piece in the held tool's table: " + prefab + "\n";
+            World.Player.m_selectedPiece = index;
+            return "";
+        }
+
+        /// <summary>The nearest piece of the prefab to the player takes the damage through the game's damage path.</summary>
+        private string Damage(string prefab, float amount)
+        {
+            Vector3 at = World.Player.transform.position;
+            WearNTear wear = Piece.GetAllPieces().Where(p => p != null && p.name.Replace("(Clone)", "") == prefab).Select(p => p.GetComponent<WearNTear>())
+                .Where(w => w != null).OrderBy(w => (w.transform.position - at).sqrMagnitude).FirstOrDefault();
+            if (wear == null) return "no piece: " + prefab + "\n";
+            wear.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = amount } });
             StubEngine.Frame();
             return "";
         }

@@ -86,6 +86,11 @@ namespace Host
             Piece("piece_chest_wood", "Chest", new Vector3(1, 1, 0.6f), 200, ("Wood", 10)).gameObject.AddComponent<Container>();
             Piece("guard_stone", "Ward", new Vector3(0.5f, 1.5f, 0.5f), 400, ("Stone", 5)).gameObject.AddComponent<PrivateArea>().m_radius = 8f;
 
+            // The hammer's piece table holds the building pieces.
+            var table = StubEngine.NewPrefab("_HammerPieceTable").AddComponent<PieceTable>();
+            table.m_pieces = Scene.m_prefabs.Where(p => p.GetComponent<Piece>() != null).ToList();
+            Drop("Hammer").m_itemData.m_shared.m_buildPieces = table;
+
             var body = Prefab("Player");
             body.AddComponent<Player>().m_health = 100;
             Player = Object.Instantiate(body, Vector3.zero, Quaternion.identity).GetComponent<Player>();
@@ -106,6 +111,8 @@ namespace Host
             GameObject ward = Build("guard_stone", new Vector3(-30, 0, -30), 0, 2002);
             ward.GetComponent<PrivateArea>().SetEnabled(true);
             Give(Build("piece_chest_wood", new Vector3(-31, 0, -30), 0, 2002).GetComponent<Container>().GetInventory(), "Wood", 10);
+            // While no menu is open the game holds the cursor.
+            Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;
         }
 
         private GameObject Prefab(string name)
@@ -199,7 +206,10 @@ namespace Host
             {
                 text.AppendLine($"player {player.GetPlayerName()} at {player.transform.position} health {player.GetHealth():0.#}/{player.GetMaxHealth():0.#}");
                 text.AppendLine("  inventory: " + Stacks(player.GetInventory()));
+                if (player.InPlaceMode())
+                    text.AppendLine($"  build tool {player.GetBuildTool().m_shared.m_name}, piece {(player.m_selectedPiece < player.m_buildPieces.Count ? Name(player.m_buildPieces[player.m_selectedPiece]) : "-")}");
             }
+            text.AppendLine($"cursor {(Cursor.lockState == CursorLockMode.Locked ? "locked" : "free")} {(Cursor.visible ? "shown" : "hidden")}");
             if (GameCamera.instance != null)
                 text.AppendLine($"camera at {GameCamera.instance.transform.position} fov {GameCamera.instance.GetCamera().fieldOfView:0.#}" +
                     (Hud.instance != null ? $" hud {(Hud.instance.IsVisible() ? "shown" : "hidden")}" : ""));

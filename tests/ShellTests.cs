@@ -16,7 +16,6 @@ public class ShellTests
     public void MenuOpensOnTheShortcutDrawsEveryPageAndEscapeRestoresTheCursor()
     {
         var s = new Host.HostSession();
-        Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;
         Assert.DoesNotContain("МЕНЮ ИНСТРУМЕНТОВ", s.Run("screen"));
 
         s.Run("key F6");

@@ -62,11 +62,7 @@ public class HammerJobTests
     private static Host.HostSession WithHammer()
     {
         var s = new Host.HostSession();
-        Player player = s.World.Player;
-        player.m_buildTool = player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_hammer");
-        player.m_buildPieces.Add(ZNetScene.instance.GetPrefab("woodwall"));
-        // The game takes build input while it holds the cursor.
-        Cursor.lockState = CursorLockMode.Locked;
+        s.Run("equip Hammer"); s.Run("piece woodwall");
         return s;
     }
 

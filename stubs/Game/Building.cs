@@ -151,7 +151,7 @@ public class WearNTear : MonoBehaviour
         if (m_cachedSupport.Value < 0.05f) Destroy();
     }
 
-    /// <summary>1 on the ground; otherwise the best neighbour's support times the factor.</summary>
+    /// <summary>1 on the ground; otherwise the best touching neighbour's support times the factor.</summary>
     private float ComputeSupport(HashSet<WearNTear> visited)
     {
         visited.Add(this);
@@ -161,11 +161,21 @@ public class WearNTear : MonoBehaviour
         float best = 0f;
         foreach (WearNTear other in s_allInstances)
         {
-            if (other == null || visited.Contains(other) || (other.transform.position - transform.position).magnitude > 2.2f) continue;
+            if (other == null || visited.Contains(other) || !Touches(other)) continue;
             float s = other.m_cachedSupport ?? other.ComputeSupport(visited);
             best = Mathf.Max(best, s * m_supportFactor);
         }
         return best;
+    }
+
+    /// <summary>Pieces hold each other where their colliders touch; one without a collider reaches 2.2 m.</summary>
+    private bool Touches(WearNTear other)
+    {
+        Collider a = GetComponentInChildren<Collider>(), b = other.GetComponentInChildren<Collider>();
+        if (a == null || b == null) return (other.transform.position - transform.position).magnitude <= 2.2f;
+        Bounds box = a.bounds;
+        box.size += Vector3.one * 0.1f;
+        return box.Intersects(b.bounds);
     }
 
     public void Damage(HitData hit) { if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit); }

@@ -1,5 +1,5 @@
 // Stand-in for the game's characters: health, level, faction and death with drops (Character), the
-// inventory-carrying Humanoid, the Player, hits and damage types, status effects, the creature AI
+// inventory-carrying Humanoid that puts items on, the Player with its build tool, hits and damage types, status effects, the creature AI
 // (BaseAI/MonsterAI: targets, following, alert, attacks), attacks and projectiles.
 using System;
 using System.Collections.Generic;
@@ -160,7 +160,23 @@ public class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped && m_inventory.ContainsItem(item);
 
-    public void EquipItem(ItemDrop.ItemData item) { if (item != null && m_inventory.ContainsItem(item)) item.m_equipped = true; }
+    /// <summary>Puts the item on; what was worn in its slot comes off.</summary>
+    public virtual void EquipItem(ItemDrop.ItemData item)
+    {
+        if (item == null || !m_inventory.ContainsItem(item)) return;
+        foreach (ItemDrop.ItemData worn in m_inventory.GetAllItems().Where(i => i.m_equipped && i != item && Slot(i) == Slot(item)).ToList()) UnequipItem(worn);
+        item.m_equipped = true;
+    }
+
+    public virtual void UnequipItem(ItemDrop.ItemData item) { if (item != null) item.m_equipped = false; }
+
+    /// <summary>Weapons, tools and torches go in the hand; every other kind has a slot of its own.</summary>
+    private static ItemDrop.ItemData.ItemType Slot(ItemDrop.ItemData item) => item.m_shared.m_itemType switch
+    {
+        ItemDrop.ItemData.ItemType.TwoHandedWeapon or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft or ItemDrop.ItemData.ItemType.Tool
+            or ItemDrop.ItemData.ItemType.Torch or ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.Attach_Atgeir => ItemDrop.ItemData.ItemType.OneHandedWeapon,
+        var type => type
+    };
 
     /// <summary>Swings the default attack at a target within reach.</summary>
     public bool StartAttack(Character target)
@@ -214,6 +230,24 @@ public class Player : Humanoid
     public bool InCutscene() => m_inCutscene;
     public bool IsAttached() => m_attached;
     public bool InPlaceMode() => m_buildTool != null;
+
+    /// <summary>A tool with a piece table becomes the build tool, with its pieces, the first chosen.</summary>
+    public override void EquipItem(ItemDrop.ItemData item)
+    {
+        base.EquipItem(item);
+        if (item == null || !item.m_equipped || item.m_shared.m_buildPieces == null) return;
+        m_buildTool = item;
+        m_buildPieces = item.m_shared.m_buildPieces.m_pieces;
+        m_selectedPiece = 0;
+    }
+
+    public override void UnequipItem(ItemDrop.ItemData item)
+    {
+        base.UnequipItem(item);
+        if (item != m_buildTool) return;
+        m_buildTool = null;
+        m_buildPieces = new List<GameObject>();
+    }
     public ItemDrop.ItemData GetBuildTool() => m_buildTool;
     public string GetHair() => m_hair;
     public string GetBeard() => m_beard;

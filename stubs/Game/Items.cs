@@ -1,6 +1,6 @@
 // Stand-in for the game's items: item prefabs on the ground (ItemDrop) with their item data, the
 // grid inventory with stacking, the object database of item prefabs and status effects, chests
-// (Container) and the localisation table.
+// (Container), build tools' piece tables and the localisation table.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -39,6 +39,8 @@ public class ItemDrop : MonoBehaviour
             public float m_food, m_foodStamina, m_foodEitr;
             public HitData.DamageTypes m_damages;
             public string m_ammoType = "";
+            /// <summary>A build tool's pieces (the hammer's); null for other items.</summary>
+            public PieceTable m_buildPieces;
         }
 
         public int m_stack = 1;
@@ -404,4 +406,10 @@ public class Localization
         }
         return result.ToString();
     }
+}
+
+/// <summary>The pieces a build tool offers.</summary>
+public class PieceTable : MonoBehaviour
+{
+    public List<GameObject> m_pieces = new List<GameObject>();
 }
