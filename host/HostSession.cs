@@ -149,7 +149,7 @@ namespace Host
         private string Damage(string prefab, float amount)
         {
             Vector3 at = World.Player.transform.position;
-            WearNTear wear = Piece.GetAllPieces().Where(p => p != null && p.name.Replace("(Clone)", "") == prefab).Select(p => p.GetComponent<WearNTear>())
+            WearNTear wear = Piece.GetAllPieces().Where(p => p != null && HostWorld.Name(p) == prefab).Select(p => p.GetComponent<WearNTear>())
                 .Where(w => w != null).OrderBy(w => (w.transform.position - at).sqrMagnitude).FirstOrDefault();
             if (wear == null) return "no piece: " + prefab + "\n";
             wear.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = amount } });

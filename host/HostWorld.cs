@@ -252,7 +252,7 @@ namespace Host
         private static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)?.GetValue(target);
 
-        private static string Name(Object o) => o == null ? "-" : o.name.Replace("(Clone)", "");
+        internal static string Name(Object o) => o == null ? "-" : o.name.Replace("(Clone)", "");
 
         private static string Stacks(Inventory inventory) => string.Join(", ", inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).Select(i =>
             $"{i.m_shared.m_name} x{i.m_stack}{(i.m_equipped ? " (equipped)" : "")}"));
