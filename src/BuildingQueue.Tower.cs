@@ -99,7 +99,7 @@ public partial class Plugin
         Texture2D texture = style.normal.background;
         ThemeSurface surface = texture == _playerOnTexture ? _onSurface : texture == _playerOffTexture ? _offSurface : null;
         if (surface == null) return style;
-        DrawThemeSurface(rect, surface, Mathf.Min(MenuOpenDuration, rect.height / surface.Height));
+        DrawThemeSurface(rect, surface, Mathf.Min(0.18f, rect.height / surface.Height));
         if (style == _playerOffStyle) return _playerOffTextStyle;
         if (style == _playerOnStyle) return _playerOnTextStyle;
         // This builds a new style on every call for styles that have no cached text-only variant.

@@ -159,7 +159,7 @@ namespace ValheimCheatMenu
         {
             EnsureWorkshopTheme();
             WorkshopPanel(area, "СТРОЙКА В ПОЛЁТЕ", 1);
-            Rect viewport = new Rect(22, 76, area.width - 44, Mathf.Max(SpawnCleanupRadius, area.height - 96));
+            Rect viewport = new Rect(area.x + 22, area.y + 76, area.width - 44, Mathf.Max(SpawnCleanupRadius, area.height - 96));
             float scrollWidth = Mathf.Max(1, viewport.width - 24);
             _flyingHammerScroll = GUI.BeginScrollView(viewport, _flyingHammerScroll, new Rect(0, 0, scrollWidth, Mathf.Max(viewport.height, 240)));
             bool ready = HasFlyingBuildTool(Player.m_localPlayer) && _buildingJob == null && GameCamera.instance != null && Hud.instance != null;

@@ -631,7 +631,7 @@ namespace ValheimCheatMenu
             // The solid-color clear wipes the previous frame before each render.
             _spawnPreviewCamera.clearFlags = CameraClearFlags.SolidColor;
             _spawnPreviewCamera.backgroundColor = new Color(0.10f, 0.095f, 0.085f, 1.0f);
-            _spawnPreviewCamera.fieldOfView = SpawnCleanupRadius;
+            _spawnPreviewCamera.fieldOfView = 30f;
             _spawnPreviewCamera.nearClipPlane = 0.05f;
             _spawnPreviewCamera.farClipPlane = 500.0f;
             _spawnPreviewCamera.aspect = 1.0f;

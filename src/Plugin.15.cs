@@ -206,7 +206,7 @@ namespace ValheimCheatMenu
         {
             EnsureWorkshopTheme();
             WorkshopPanel(area, "\u0420\u0415\u0414\u0410\u041a\u0422\u041e\u0420 \u041b\u0410\u041d\u0414\u0428\u0410\u0424\u0422\u0410", 1);
-            Rect c = new Rect(22f, 76f, area.width - 44f, Mathf.Max(SpawnCleanupRadius, area.height - 96f));
+            Rect c = new Rect(area.x + 22f, area.y + 76f, area.width - 44f, Mathf.Max(SpawnCleanupRadius, area.height - 96f));
             _terrainScroll = GUI.BeginScrollView(c, _terrainScroll, new Rect(0f, 0f, c.width - 22f, Mathf.Max(c.height, 720f)));
             DrawTerrainControls(c.width - 24f, false);
             GUI.EndScrollView();

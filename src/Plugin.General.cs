@@ -286,9 +286,10 @@ namespace ValheimCheatMenu
             foreach (Vector2Int cell in cells)
                 SetPaintedCell(world.m_uid, cell, biome);
             UpdateNetworkCover(true);
-            // A failed save is only logged, and the paint still counts as applied.
+            // A failed save is logged and left dirty for the next flush to retry; the paint still
+            // counts as applied.
             try { Save(); }
-            catch (Exception ex) { Debug.LogWarning("[DevTool cultivator] Could not save ground cover: " + ex.Message); }
+            catch (Exception ex) { _dirty = true; Debug.LogWarning("[DevTool cultivator] Could not save ground cover: " + ex.Message); }
             foreach (Heightmap map in maps) map.Poke(1, false);
             if (ClutterSystem.instance != null) ClutterSystem.instance.ResetGrass(point, radius + 1f);
             return true;
