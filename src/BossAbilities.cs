@@ -67,7 +67,7 @@ internal sealed class BossBattleActor:MonoBehaviour{internal Character Actor;int
   if(!Spec.SummonsEnabled||ZNet.instance==null||Actor.GetBaseAI()==null||!Actor.GetBaseAI().IsAlerted())return;
   // The next summon time is stored in the ZDO in ticks, at 10,000,000 per second, so an interval
   // of 30 adds 300,000,000. The first pass (stored 0) only arms the timer and spawns nothing.
-  long now=ZNet.instance.GetTime().Ticks;long at=_view.GetZDO().GetLong(BossBattle.SummonKey);if(at==0||now>=at){_view.GetZDO().Set(BossBattle.SummonKey,now+(long)(Spec.HelperInterval*10000000));if(at!=0)SpawnHelpers(Spec.HelperCount);}}
+  long now=ZNet.instance.GetTime().Ticks;long at=_view.GetZDO().GetLong(BossBattle.SummonKey);if(at==0||now>=at){_view.GetZDO().Set(BossBattle.SummonKey,now+(long)(Spec.HelperInterval*TimeSpan.TicksPerSecond));if(at!=0)SpawnHelpers(Spec.HelperCount);}}
  /// <summary>
  /// The cap counts living creatures in this boss's group, not counting the boss itself.
  /// </summary>

@@ -14,10 +14,10 @@ public partial class Plugin
         // The key list takes at most 224 px or 45% of the panel height. The rest scrolls.
         Rect tools = new(inner.x, inner.y, inner.width, Mathf.Min(224f, inner.height * 0.45f));
         float keysBottom = DrawHudKeys(tools, WorldFlightKeys, TerrainBrushKeys, false) + 7f;
-        Rect scroll = new(inner.x, keysBottom, inner.width, Mathf.Max(SpawnCleanupRadius, inner.yMax - keysBottom));
+        Rect scroll = new(inner.x, keysBottom, inner.width, Mathf.Max(30f, inner.yMax - keysBottom));
         // The content is at least 720 px tall, so the controls scroll inside short panels. 20 px
         // is left for the scrollbar.
-        _terrainHudScroll = GUI.BeginScrollView(scroll, _terrainHudScroll, new Rect(0f, 0f, scroll.width - 20f, Mathf.Max(scroll.height, 720f)));
+        _terrainHudScroll = GUI.BeginScrollView(scroll, _terrainHudScroll, new Rect(0f, 0f, scroll.width - 20f, Mathf.Max(scroll.height, TerrainControlsHeight)));
         DrawTerrainControls(scroll.width - 22f, true);
         GUI.EndScrollView();
     }
@@ -27,13 +27,13 @@ public partial class Plugin
     /// </summary>
     private static string TerrainSurfaceName(int index)
     {
-        if (index < 8)
+        if (index < CultivatedSurface)
         {
             (_, string russian, string english) = CultivatorBiomePaint.Biomes[index];
             return MenuLanguage.English ? english : russian;
         }
-        if (index == 8) return MenuLanguage.Text("Культивируемая земля");
-        if (index == 9) return MenuLanguage.Text("Каменистая дорожка");
+        if (index == CultivatedSurface) return MenuLanguage.Text("Культивируемая земля");
+        if (index == PavedSurface) return MenuLanguage.Text("Каменистая дорожка");
         return MenuLanguage.Text("Родное покрытие");
     }
 
@@ -97,7 +97,7 @@ public partial class Plugin
     {
         EnsureTerrainSwatches();
         BuildingText(new Rect(0f, y, width, 28f), "ПОКРАСКА ЗЕМЛИ");
-        y += SpawnCleanupRadius;
+        y += 30f;
         // Six swatches per row with five 5 px gaps, hence the 25.
         float size = Mathf.Min(44f, (width - 25f) / 6f);
         float start = (width - 6f * size - 25f) * 0.5f;
@@ -105,21 +105,21 @@ public partial class Plugin
         for (int index = 0; index < _terrainSwatchIcons.Length; ++index)
         {
             Rect swatch = new(start + index % 6 * (size + 5f), y + index / 6 * (size + 5f), size, size);
-            if (WorldButton(swatch, "", _terrainMode == 4 && _terrainSurface == index))
+            if (WorldButton(swatch, "", _terrainMode == TerrainPaintMode && _terrainSurface == index))
             {
-                _terrainMode = 4;
+                _terrainMode = TerrainPaintMode;
                 _terrainSurface = index;
                 _terrainStatus = "Удерживай ЛКМ и веди кисть, чтобы покрасить землю.";
             }
             GUI.DrawTexture(InsetPageRect(swatch, 5f), _terrainSwatchIcons[index]);
-            if (_terrainMode == 4 && _terrainSurface == index) DrawMenuOutline(InsetPageRect(swatch, 2f));
+            if (_terrainMode == TerrainPaintMode && _terrainSurface == index) DrawMenuOutline(InsetPageRect(swatch, 2f));
             if (swatch.Contains(Event.current.mousePosition)) hovered = index;
         }
         // Space is reserved for two rows only, which is 12 swatches.
         y += 2f * (size + 5f);
         string name = hovered >= 0
             ? TerrainSurfaceName(hovered)
-            : _terrainMode == 4
+            : _terrainMode == TerrainPaintMode
                 ? TerrainSurfaceName(_terrainSurface)
                 : MenuLanguage.Text("Выбери покрытие");
         BuildingText(new Rect(0f, y, width, 27f), name);
@@ -139,7 +139,7 @@ public partial class Plugin
     /// </summary>
     private void PaintTerrainBrush(Vector3 point, List<TerrainUndo> records)
     {
-        Heightmap.Biome biome = _terrainSurface < 8
+        Heightmap.Biome biome = _terrainSurface < CultivatedSurface
             ? CultivatorBiomePaint.Biomes[_terrainSurface].Item1
             : Heightmap.Biome.None;
         CultivatorBiomePaint.BrushStamp biomeBrush;
@@ -150,7 +150,7 @@ public partial class Plugin
 
         // Only the colour channels are replaced. Alpha is copied from the existing mask value
         // below.
-        Color target = _terrainSurface == 8 ? Heightmap.m_paintMaskCultivated : _terrainSurface == 9 ? Heightmap.m_paintMaskPaved : Heightmap.m_paintMaskNothing;
+        Color target = _terrainSurface == CultivatedSurface ? Heightmap.m_paintMaskCultivated : _terrainSurface == PavedSurface ? Heightmap.m_paintMaskPaved : Heightmap.m_paintMaskNothing;
         foreach (TerrainUndo record in records)
         {
             Color[] mask = (Color[])TerrainMask.GetValue(record.Compiler);

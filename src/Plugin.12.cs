@@ -33,7 +33,7 @@ namespace ValheimCheatMenu
             // Only sets whose owner is the current player's ID are listed, so each character sees
             // only its own sets.
             var owned = _equipmentSets.Where(set => set.Owner == player.GetPlayerID()).ToList();
-            Rect list = new Rect(nameRect.x, nameRect.yMax + 68, nameRect.width, Mathf.Max(SpawnCleanupRadius, sets.height - 230));
+            Rect list = new Rect(nameRect.x, nameRect.yMax + 68, nameRect.width, Mathf.Max(30, sets.height - 230));
             // Rows are 52 units apart, 46 high with a 6 gap, so the content height is the number
             // of sets times 52.
             _equipmentSetScroll = GUI.BeginScrollView(list, _equipmentSetScroll, new Rect(0, 0, list.width - 20, owned.Count * 52));
@@ -159,7 +159,7 @@ namespace ValheimCheatMenu
         {
             EnsureWorkshopTheme();
             WorkshopPanel(area, "СТРОЙКА В ПОЛЁТЕ", 1);
-            Rect viewport = new Rect(area.x + 22, area.y + 76, area.width - 44, Mathf.Max(SpawnCleanupRadius, area.height - 96));
+            Rect viewport = new Rect(area.x + 22, area.y + 76, area.width - 44, Mathf.Max(30, area.height - 96));
             float scrollWidth = Mathf.Max(1, viewport.width - 24);
             _flyingHammerScroll = GUI.BeginScrollView(viewport, _flyingHammerScroll, new Rect(0, 0, scrollWidth, Mathf.Max(viewport.height, 240)));
             bool ready = HasFlyingBuildTool(Player.m_localPlayer) && _buildingJob == null && GameCamera.instance != null && Hud.instance != null;
@@ -188,9 +188,9 @@ namespace ValheimCheatMenu
             DrawHudKeys(inner, FlyingHammerKeys, null, false);
         }
         /// <summary>
-        /// Zero and negative radii become 1, and values above BuildingSelectionLimit are capped.
+        /// Zero and negative radii become 1, and values above 200 are capped.
         /// </summary>
-        private static int ClampLootRadius(int radius) { return Math.Max(1, Math.Min(BuildingSelectionLimit, radius)); }
+        private static int ClampLootRadius(int radius) { return Math.Max(1, Math.Min(200, radius)); }
 
         private static bool LootWithinRadius(Vector3 center, Vector3 position, int radius)
         {
@@ -319,8 +319,8 @@ namespace ValheimCheatMenu
             int parsed;
             // Validity comes from the text rather than from _lootRadius. That field keeps its last
             // good value, while the delete button stays disabled as long as the text is not a
-            // number from 1 to BuildingSelectionLimit.
-            bool validRadius = int.TryParse(_lootRadiusText, out parsed) && parsed >= 1 && parsed <= BuildingSelectionLimit;
+            // number from 1 to 200.
+            bool validRadius = int.TryParse(_lootRadiusText, out parsed) && parsed >= 1 && parsed <= 200;
             if (Time.unscaledTime >= _lootScanAt)
                 ScanGroundLoot();
             string found = "Найдено стопок: " + _lootFoundStacks + " · Предметов: " + _lootFoundItems + " · Радиус: " + _lootRadius + " м";

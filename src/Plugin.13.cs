@@ -598,7 +598,7 @@ namespace ValheimCheatMenu
                 RebuildItemResults();
             }
             bool notWideEnough = false;
-            float categoryWidth = Mathf.Clamp(area.width * MenuOpenDuration, 165f, 270f);
+            float categoryWidth = Mathf.Clamp(area.width * 0.18f, 165f, 270f);
             float informationWidth = notWideEnough ? 0f
                 : Mathf.Clamp(area.width * 0.34f, 360f, 570f);
             Rect categories = new Rect(area.x, area.y + 62f, categoryWidth, area.height - 62f);

@@ -334,7 +334,7 @@ namespace ValheimCheatMenu
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
 
-            for (int stars = 6; stars <= NativeSurface; stars++)
+            for (int stars = 6; stars <= 10; stars++)
                 DrawSpawnStarButton(stars);
 
             GUILayout.EndHorizontal();
@@ -353,7 +353,7 @@ namespace ValheimCheatMenu
                 if (!int.TryParse(_spawnCountText, out current))
                     current = 1;
 
-                _spawnCountText = Mathf.Clamp(current - 1, 1, 20).ToString();
+                _spawnCountText = Mathf.Clamp(current - 1, 1, MaxCreaturesPerSpawn).ToString();
             }
 
             // The field accepts any text; it is validated only when spawning.
@@ -365,7 +365,7 @@ namespace ValheimCheatMenu
                 if (!int.TryParse(_spawnCountText, out current))
                     current = 1;
 
-                _spawnCountText = Mathf.Clamp(current + 1, 1, 20).ToString();
+                _spawnCountText = Mathf.Clamp(current + 1, 1, MaxCreaturesPerSpawn).ToString();
             }
 
             GUILayout.Label(MenuLanguage.Text("Максимум: " + 20));
@@ -403,7 +403,7 @@ namespace ValheimCheatMenu
 
             int count;
             // Spawning requires a count of 1–20 after trimming.
-            if (!int.TryParse(_spawnCountText.Trim(), out count) || count < 1 || count > 20)
+            if (!int.TryParse(_spawnCountText.Trim(), out count) || count < 1 || count > MaxCreaturesPerSpawn)
             {
                 _spawnStatus = "Количество должно быть от 1 до " + 20 + ".";
                 return;

@@ -180,7 +180,7 @@ namespace ValheimCheatMenu
         {
             EnsureWorkshopTheme();
             WorkshopPanel(area, "\u0421\u041e\u0420\u0422\u0418\u0420\u041e\u0412\u041a\u0410 \u041f\u0420\u0415\u0414\u041c\u0415\u0422\u041e\u0412", 0);
-            Rect content = new Rect(area.x + 22f, area.y + 76f, area.width - 44f, Mathf.Max(SpawnCleanupRadius, area.height - 96f));
+            Rect content = new Rect(area.x + 22f, area.y + 76f, area.width - 44f, Mathf.Max(30f, area.height - 96f));
             _storageSortScroll = GUI.BeginScrollView(content, _storageSortScroll, new Rect(0f, 0f, content.width - 24f, 550f));
             float w = content.width - 24f, y = 0f;
             GUI.Label(new Rect(0f, y, w, 50f), MenuLanguage.Text("Раскладывание в ближайшие сундуки, где уже есть такой предмет"), ShellText(_playerHeadingStyle, "Раскладывание в ближайшие сундуки, где уже есть такой предмет", new Rect(0f, 0f, w, 50f), true)); y += 60f;
@@ -206,8 +206,8 @@ namespace ValheimCheatMenu
         {
             EnsureWorkshopTheme();
             WorkshopPanel(area, "\u0420\u0415\u0414\u0410\u041a\u0422\u041e\u0420 \u041b\u0410\u041d\u0414\u0428\u0410\u0424\u0422\u0410", 1);
-            Rect c = new Rect(area.x + 22f, area.y + 76f, area.width - 44f, Mathf.Max(SpawnCleanupRadius, area.height - 96f));
-            _terrainScroll = GUI.BeginScrollView(c, _terrainScroll, new Rect(0f, 0f, c.width - 22f, Mathf.Max(c.height, 720f)));
+            Rect c = new Rect(area.x + 22f, area.y + 76f, area.width - 44f, Mathf.Max(30f, area.height - 96f));
+            _terrainScroll = GUI.BeginScrollView(c, _terrainScroll, new Rect(0f, 0f, c.width - 22f, Mathf.Max(c.height, TerrainControlsHeight)));
             DrawTerrainControls(c.width - 24f, false);
             GUI.EndScrollView();
         }
@@ -224,9 +224,9 @@ namespace ValheimCheatMenu
             y += r;
             BuildingText(new Rect(0f, y, width, 27f), (_terrainSquare ? "\u0421\u0442\u043e\u0440\u043e\u043d\u0430 \u043a\u0432\u0430\u0434\u0440\u0430\u0442\u0430: " + (_terrainRadius * 2f).ToString("0") : "\u0420\u0430\u0434\u0438\u0443\u0441 \u043a\u0438\u0441\u0442\u0438: " + _terrainRadius.ToString("0")) + " м"); y += 29f;
             // The radius is kept to whole metres.
-            _terrainRadius = Mathf.Round(GUI.HorizontalSlider(new Rect(8f, y, width - 16f, 24f), _terrainRadius, 1f, 20f, _playerTrackStyle, _playerThumbStyle)); y += 30f;
+            _terrainRadius = Mathf.Round(GUI.HorizontalSlider(new Rect(8f, y, width - 16f, 24f), _terrainRadius, MinTerrainRadius, MaxTerrainRadius, _playerTrackStyle, _playerThumbStyle)); y += 30f;
             y = DrawTerrainPalette(width, y);
-            if (_terrainMode != 4)
+            if (_terrainMode != TerrainPaintMode)
             {
                 BuildingText(new Rect(0f, y, width, 32f), (_terrainMode <= 1 ? "\u0428\u0430\u0433 \u0432\u044b\u0441\u043e\u0442\u044b: " : "\u0421\u0438\u043b\u0430 \u043a\u0438\u0441\u0442\u0438: ") + _terrainStrength.ToString("0.0") + (_terrainMode <= 1 ? " м" : "")); y += 35f;
                 // Strength is rounded to 0.1 in the range 0.1–2.
@@ -263,7 +263,7 @@ namespace ValheimCheatMenu
                 int step = Mathf.Max(1, Mathf.RoundToInt(Mathf.Abs(delta)));
                 // The scroll wheel moves at least 1 m per notch and is clamped to the slider's
                 // 1–20 range. Clearing the ring timer redraws the outline at once.
-                _terrainRadius = Mathf.Clamp(_terrainRadius + Mathf.Sign(delta) * step, 1f, 20f);
+                _terrainRadius = Mathf.Clamp(_terrainRadius + Mathf.Sign(delta) * step, MinTerrainRadius, MaxTerrainRadius);
                 _terrainRingAt = 0f;
             }
             bool inside = TerrainPoint(out Vector3 p) && !hud && !right;
@@ -273,7 +273,7 @@ namespace ValheimCheatMenu
             bool undo = Input.GetKeyDown(KeyCode.Z) && (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
             // The open stroke is closed first so that it is pushed and becomes the action undone.
             if (undo) { FinishTerrainStroke(); UndoBuildingAction(); }
-            if (inside && _terrainMode != 4 && Input.GetKeyDown(KeyCode.F)) { _terrainLevel = p.y; _terrainHasLevel = true; _terrainStatus = "Высота взята: " + p.y.ToString("0.0") + " м."; }
+            if (inside && _terrainMode != TerrainPaintMode && Input.GetKeyDown(KeyCode.F)) { _terrainLevel = p.y; _terrainHasLevel = true; _terrainStatus = "Высота взята: " + p.y.ToString("0.0") + " м."; }
             if (inside && !undo && Input.GetMouseButtonDown(0)) { _terrainPainting = true; _terrainStampAt = 0f; }
             // Stamps are applied at most every 0.15 s while the button is held.
             if (inside && _terrainPainting && !undo && Time.unscaledTime >= _terrainStampAt) { _terrainStampAt = Time.unscaledTime + .15f; ApplyTerrainBrush(p); }

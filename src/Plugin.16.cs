@@ -22,7 +22,7 @@ public partial class Plugin
             _terrainStatus = "Наведи мышь на землю и нажми F, чтобы взять высоту.";
             return;
         }
-        bool paintMask = _terrainMode == 4;
+        bool paintMask = _terrainMode == TerrainPaintMode;
         // The ward check uses the full bounds radius and runs before any terrain compiler is
         // created or loaded.
         if (!PrivateArea.CheckAccess(point, TerrainBrushBoundsRadius, false, false))

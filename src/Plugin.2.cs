@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using BepCfg = BepInEx.Configuration;
 
 namespace ValheimCheatMenu
 {
@@ -132,7 +131,7 @@ namespace ValheimCheatMenu
             // The panel's own conditions are combined with the incoming GUI.enabled, which is
             // restored at the end.
             y += 88; GUI.enabled = wasEnabled && _buildingJob == null && Player.m_localPlayer != null;
-            if (WorldButton(new Rect(0, y, width, 44), "ВЫДЕЛИТЬ БАЗУ ДВУМЯ ТОЧКАМИ", true)) BeginWorldBuildingSelection(ItemCatalogBatchSize);
+            if (WorldButton(new Rect(0, y, width, 44), "ВЫДЕЛИТЬ БАЗУ ДВУМЯ ТОЧКАМИ", true)) BeginWorldBuildingSelection(25);
             y += 52; BuildingText(new Rect(0, y, width, 34), "Выделено: " + BuildingSelectionCount + " / 200"); y += 40;
             _baseName = GUI.TextField(new Rect(0, y, width, 40), _baseName, 48, _playerInputStyle); y += 50;
             if (WorldButton(new Rect(0, y, width, 44), "СОХРАНИТЬ НОВЫЙ СНИМОК БАЗЫ", false)) SaveBaseSnapshot(false);

@@ -36,7 +36,7 @@ namespace ValheimCheatMenu
             BuildingBlueprint selected = SelectedBlueprint();
             {
                 BuildingText(new Rect(16, 74, left.width - 32, 36),
-                    "Выделено: " + BuildingSelectionCount + " · Чертежей: " + _blueprints.Count + " / " + SpawnCatalogBatchSize);
+                    "Выделено: " + BuildingSelectionCount + " · Чертежей: " + _blueprints.Count + " / " + BlueprintCodec.MaxBlueprints);
                 GUI.enabled = interactive && _buildingJob == null &&
                     Player.m_localPlayer != null;
                 if (WorldButton(new Rect(16, 114, left.width - 32, 44),
@@ -448,7 +448,7 @@ namespace ValheimCheatMenu
                 }
                 // The count limit applies only to new blueprints, because an update replaces an
                 // entry in place.
-                if (!update && _blueprints.Count >= SpawnCatalogBatchSize)
+                if (!update && _blueprints.Count >= BlueprintCodec.MaxBlueprints)
                 {
                     BlueprintSaveResult("В библиотеке уже 30 чертежей.");
                     return;

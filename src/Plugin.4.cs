@@ -64,7 +64,7 @@ namespace ValheimCheatMenu
                         CreatorIndex = -1 };
                     // The stored value is a fraction of maximum health. For example, with a
                     // maximum of 400 and a fraction of 0.5 the piece gets 200.
-                    state.Health = state.Maximum * v[NativeSurface];
+                    state.Health = state.Maximum * v[10];
                     if (!BuildingRules.Finite(state.Maximum)
                         || !BuildingRules.Finite(state.Health)
                         || state.Maximum <= 0f || state.Health <= 0f)

@@ -56,12 +56,12 @@ namespace ValheimCheatMenu
             BuildingText(statusRect, "Выделено: " + selectedPieces.Count + "\n" + targetText);
 
             Rect listRect = new Rect(12f, 190f, selected.width - 24f, Math.Max(20f, selected.height - 206f));
-            _editSelectedScroll = GUI.BeginScrollView(listRect, _editSelectedScroll, new Rect(0f, 0f, listRect.width - 20f, Mathf.Max(listRect.height, (float)(groups.Count * MaxWorkshopQuality))));
+            _editSelectedScroll = GUI.BeginScrollView(listRect, _editSelectedScroll, new Rect(0f, 0f, listRect.width - 20f, Mathf.Max(listRect.height, groups.Count * 100f)));
             for (int i = 0; i < groups.Count; i++)
             {
                 IGrouping<string, Piece> g = groups[i];
                 Piece first = g.First();
-                Rect row = new Rect(0f, (float)(i * MaxWorkshopQuality), listRect.width - 22f, 90f);
+                Rect row = new Rect(0f, i * 100f, listRect.width - 22f, 90f);
                 // Clicking the group that is already chosen does nothing, so it does not throw
                 // away an existing preview.
                 if (WorldButton(row, "", _editSource == g.Key) && _editSource != g.Key) { _editSource = g.Key; EditDraftChanged(); }
@@ -84,7 +84,7 @@ namespace ValheimCheatMenu
             {
                 // Large position steps intentionally allow only nearby movement, not teleporting a
                 // fortress across the map with one click.
-                BuildingText(new Rect(0f, y, w, SpawnCleanupRadius), "Шаг смещения, м"); y += 36f;
+                BuildingText(new Rect(0f, y, w, 30f), "Шаг смещения, м"); y += 36f;
                 float[] moves = { 0.1f, 0.5f, 1f, 2f, 5f };
                 for (int i = 0; i < moves.Length; i++) if (WorldButton(new Rect(i * w / 5f, y, w / 5f - 4f, 36f), moves[i].ToString("0.#"), Mathf.Approximately(_editMoveStep, moves[i]))) _editMoveStep = moves[i];
                 y += 50f;
@@ -92,7 +92,7 @@ namespace ValheimCheatMenu
                 DrawEditNumber("X — восток / запад, м", ref _editX, _editMoveStep, -50f, 50f, w, ref y);
                 DrawEditNumber("Y — вверх / вниз, м", ref _editY, _editMoveStep, -50f, 50f, w, ref y);
                 DrawEditNumber("Z — север / юг, м", ref _editZ, _editMoveStep, -50f, 50f, w, ref y);
-                BuildingText(new Rect(0f, y, w, SpawnCleanupRadius), "Шаг поворота вокруг центра группы"); y += 36f;
+                BuildingText(new Rect(0f, y, w, 30f), "Шаг поворота вокруг центра группы"); y += 36f;
                 float[] rotations = { 1f, 5f, 15f, 22.5f, 45f, 90f };
                 for (int i = 0; i < rotations.Length; i++) if (WorldButton(new Rect(i * w / 6f, y, w / 6f - 4f, 36f), rotations[i].ToString("0.#") + "°", Mathf.Approximately(_editRotateStep, rotations[i]))) _editRotateStep = rotations[i];
                 y += 50f;
@@ -145,9 +145,9 @@ namespace ValheimCheatMenu
                 _editTargetSearch = GUI.TextField(searchBox, _editTargetSearch, _playerInputStyle);
                 if (string.IsNullOrEmpty(_editTargetSearch)) BuildingText(searchBox, "Поиск новой детали…");
                 List<GameObject> targets = _editPrefabs.Where(p => p != null && StorageTextMatch(ResolveItemDisplayName(p.GetComponent<Piece>().m_name), p.name, _editTargetSearch)).ToList();
-                BuildingText(new Rect(preview.x + 14f, 116f, preview.width - 28f, SpawnCleanupRadius), "Деталей: " + targets.Count + (_editPrefabNames != null ? " · загрузка…" : ""));
+                BuildingText(new Rect(preview.x + 14f, 116f, preview.width - 28f, 30f), "Деталей: " + targets.Count + (_editPrefabNames != null ? " · загрузка…" : ""));
                 Rect targetList = new Rect(preview.x + 12f, 154f, preview.width - 24f, Math.Max(20f, preview.height - 170f));
-                _editCatalogScroll = GUI.BeginScrollView(targetList, _editCatalogScroll, new Rect(0f, 0f, targetList.width - 20f, Mathf.Max(targetList.height, (float)(targets.Count * 86))));
+                _editCatalogScroll = GUI.BeginScrollView(targetList, _editCatalogScroll, new Rect(0f, 0f, targetList.width - 20f, Mathf.Max(targetList.height, targets.Count * 86f)));
                 GUI.enabled = enabled && _buildingJob == null;
                 // Only the rows near the visible window are drawn, with one extra row of margin.
                 // Example: with scroll 430 and height 500, i runs from 5 while i*86 < 1016, so
@@ -157,11 +157,11 @@ namespace ValheimCheatMenu
                     GameObject prefab = targets[i];
                     Piece def = prefab.GetComponent<Piece>();
                     float entryWidth = targetList.width - 22f;
-                    if (WorldButton(new Rect(0f, (float)(i * 86), entryWidth, 78f), "", _editTarget == prefab) && _editTarget != prefab)
+                    if (WorldButton(new Rect(0f, i * 86f, entryWidth, 78f), "", _editTarget == prefab) && _editTarget != prefab)
                     { _editTarget = prefab; EditDraftChanged(); }
-                    if (def.m_icon != null) DrawItemIcon(new ItemSearchEntry { Icon = def.m_icon }, new Rect(10f, (float)(i * 86 + 12), 48f, 48f));
-                    BuildingText(new Rect(66f, (float)(i * 86 + 4), entryWidth - 76f, 38f), ResolveItemDisplayName(def.m_name));
-                    Rect internalRect = new Rect(66f, (float)(i * 86 + 40), entryWidth - 76f, 28f);
+                    if (def.m_icon != null) DrawItemIcon(new ItemSearchEntry { Icon = def.m_icon }, new Rect(10f, i * 86f + 12f, 48f, 48f));
+                    BuildingText(new Rect(66f, i * 86f + 4f, entryWidth - 76f, 38f), ResolveItemDisplayName(def.m_name));
+                    Rect internalRect = new Rect(66f, i * 86f + 40f, entryWidth - 76f, 28f);
                     GUI.Label(internalRect, MenuLanguage.Text(prefab.name), ShellText(new GUIStyle(_playerLabelStyle) { fontSize = 14 }, prefab.name, internalRect, true));
                 }
                 GUI.enabled = enabled;
@@ -236,7 +236,7 @@ namespace ValheimCheatMenu
                 // with transparent geometry.
                 _editGhostMaterial = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, renderQueue = 3000, color = _deletePreview != null ? new Color(1f, 0.12f, 0.05f, 0.65f) : new Color(0.1f, 0.8f, 1f, 0.38f) };
                 _editGhostMaterial.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
-                _editGhostMaterial.SetInt("_DstBlend", NativeSurface);
+                _editGhostMaterial.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
                 _editGhostMaterial.SetInt("_Cull", (int)CullMode.Off);
                 // With no depth writes, overlapping ghosts do not hide each other.
                 _editGhostMaterial.SetInt("_ZWrite", 0);

@@ -400,9 +400,9 @@ namespace ValheimCheatMenu
                 if (player.IsDead() || Vector3.Distance(player.transform.position, job.Center) > 15f) FinishBuildingJob(true);
                 else if (Time.timeScale > 0f)
                 {
-                    // At most NativeSurface pieces are processed per frame, spreading large jobs
+                    // At most 10 pieces are processed per frame, spreading large jobs
                     // across frames.
-                    for (int step = 0; step < NativeSurface && job.Index < job.Pieces.Count; step++)
+                    for (int step = 0; step < 10 && job.Index < job.Pieces.Count; step++)
                     {
                         // The index moves on before the piece is processed, so a piece that throws
                         // is not retried on the next frame.

@@ -321,7 +321,7 @@ namespace ValheimCheatMenu
                 if (update && (current == null || current.World != ZNet.instance.GetWorldUID())) throw new InvalidOperationException("Выбери снимок текущего мира");
                 // The limit of 10 applies only to new snapshots; updating an existing one is still
                 // allowed at the limit.
-                if (!update && _baseSnapshots.Count >= 10) throw new InvalidOperationException("Уже сохранено 10 баз. Выбери снимок для обновления");
+                if (!update && _baseSnapshots.Count >= BaseSnapshotCodec.MaxSnapshots) throw new InvalidOperationException("Уже сохранено 10 баз. Выбери снимок для обновления");
                 // If the selection count and the resolved list disagree, the save aborts instead
                 // of storing a partial base.
                 if (BuildingSelectionCount != _buildingSelected.Count) throw new InvalidOperationException("Часть выделения не загружена. Подойди к базе и повтори выделение");
