@@ -39,16 +39,16 @@ public partial class Plugin
     private void ReadThemeSurfaces(Texture2D atlas)
     {
         Color32[] pixels = atlas.GetPixels32();
-        int circleWidth = atlas.width / 2;
+        int halfWidth = atlas.width / 2;
         // The bottom 51% is the "on" surface. The top 49% splits into panel (left half) and "off"
         // (right half). A 1000 px atlas gives bottomY 510 and topHeight 490.
         int bottomY = Mathf.RoundToInt(atlas.height * 0.51f);
         int topHeight = atlas.height - bottomY;
         // The corner is a sixth of the smaller top-cell side, and at least 1 px.
-        int corner = Mathf.Max(1, Mathf.Min(circleWidth, topHeight) / 6);
-        _panelSurface = ReadThemeSurface(pixels, atlas.width, new RectInt(0, bottomY, circleWidth, topHeight), corner);
-        _offSurface = ReadThemeSurface(pixels, atlas.width, new RectInt(circleWidth, bottomY, atlas.width - circleWidth, topHeight), corner);
-        _onSurface = ReadThemeSurface(pixels, atlas.width, new RectInt(0, 0, circleWidth, bottomY), corner);
+        int corner = Mathf.Max(1, Mathf.Min(halfWidth, topHeight) / 6);
+        _panelSurface = ReadThemeSurface(pixels, atlas.width, new RectInt(0, bottomY, halfWidth, topHeight), corner);
+        _offSurface = ReadThemeSurface(pixels, atlas.width, new RectInt(halfWidth, bottomY, atlas.width - halfWidth, topHeight), corner);
+        _onSurface = ReadThemeSurface(pixels, atlas.width, new RectInt(0, 0, halfWidth, bottomY), corner);
     }
 
     /// <summary>
@@ -66,10 +66,10 @@ public partial class Plugin
         float s = surface.Corner * scale;
         float fillWidth = rect.width - 2f * s, fillHeight = rect.height - 2f * s;
         int repeatX = ThemeMirrorRepeats(fillWidth, (surface.Width - 2 * surface.Corner) * scale), repeatY = ThemeMirrorRepeats(fillHeight, (surface.Height - 2 * surface.Corner) * scale);
-        Color state = GUI.color;
+        Color oldColor = GUI.color;
         // Tints by the GUI colour and background, and at 55% alpha when disabled. The colour is
         // restored after drawing.
-        GUI.color = state * GUI.backgroundColor * (GUI.enabled ? Color.white : new Color(1f, 1f, 1f, 0.55f));
+        GUI.color = oldColor * GUI.backgroundColor * (GUI.enabled ? Color.white : new Color(1f, 1f, 1f, 0.55f));
         for (int row = 0; row < 3; ++row)
         {
             float y = row == 0 ? rect.y : row == 1 ? rect.y + s : rect.yMax - s;
@@ -80,7 +80,7 @@ public partial class Plugin
                 GUI.DrawTextureWithTexCoords(new Rect(x, y, width, height), surface.Parts[row * 3 + column], new Rect(0f, 0f, column == 1 ? repeatX : 1, row == 1 ? repeatY : 1));
             }
         }
-        GUI.color = state;
+        GUI.color = oldColor;
     }
 
     private void DrawThemePanel(Rect rect) => DrawThemeSurface(rect, _panelSurface, 0.38f);

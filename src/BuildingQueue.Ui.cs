@@ -62,28 +62,28 @@ public partial class Plugin
                     float shade = 0.62f + 0.3f * y / 32f + (float)random.NextDouble() * 0.26f;
                     // Cultivated swatch stripes: columns where x % 7 is 0-2 are darkened and 3-6
                     // are brightened.
-                    if (swatchIndex == 8)
+                    if (swatchIndex == CultivatedSurface)
                         shade *= x % 7 < 3 ? 0.64f : 1.17f;
-                    pixels[y * 32 + x] = (Color32)new Color(top.r * shade, top.g * shade, top.b * shade);
+                    pixels[y * 32 + x] = new Color(top.r * shade, top.g * shade, top.b * shade);
                 }
             // Highlight coordinates stay in bounds. Streak rows reach at most 23 + 6 = 29 and
             // columns at most 27 + 2 = 29.
-            for (int stone = 0; stone < 26 && swatchIndex != 8; ++stone)
+            for (int stone = 0; stone < 26 && swatchIndex != CultivatedSurface; ++stone)
             {
                 int col = random.Next(2, 28);
                 int row = random.Next(1, 24);
-                if (swatchIndex == 9)
+                if (swatchIndex == PavedSurface)
                 {
                     Color highlight = Color.Lerp(top, Color.white, 0.14f + 0.2f * (float)random.NextDouble());
-                    pixels[row * 32 + col] = (Color32)highlight;
-                    pixels[row * 32 + col + 1] = (Color32)highlight;
-                    pixels[(row + 1) * 32 + col] = (Color32)highlight;
+                    pixels[row * 32 + col] = highlight;
+                    pixels[row * 32 + col + 1] = highlight;
+                    pixels[(row + 1) * 32 + col] = highlight;
                 }
                 else
                 {
                     int length = random.Next(3, 8);
                     Color highlight = Color.Lerp(top, Color.white, 0.16f + 0.17f * (float)random.NextDouble());
-                    for (int i = 0; i < length; ++i) pixels[(row + i) * 32 + col + i / 3] = (Color32)highlight;
+                    for (int i = 0; i < length; ++i) pixels[(row + i) * 32 + col + i / 3] = highlight;
                 }
             }
             icon.SetPixels32(pixels);
@@ -162,10 +162,10 @@ public partial class Plugin
                 throw new InvalidOperationException("Участок ещё не готов.");
             map.WorldToVertexMask(point, out int cx, out int cy);
             float scale = map.m_scale;
-            int cells2 = Mathf.CeilToInt(_terrainRadius / scale);
+            int brushCells = Mathf.CeilToInt(_terrainRadius / scale);
             float radius2 = _terrainRadius * _terrainRadius;
-            for (int y = Mathf.Max(0, cy - cells2); y <= Mathf.Min(cells, cy + cells2); ++y)
-                for (int x = Mathf.Max(0, cx - cells2); x <= Mathf.Min(cells, cx + cells2); ++x)
+            for (int y = Mathf.Max(0, cy - brushCells); y <= Mathf.Min(cells, cy + brushCells); ++y)
+                for (int x = Mathf.Max(0, cx - brushCells); x <= Mathf.Min(cells, cx + brushCells); ++x)
                 {
                     float dx = (x - cx) * scale, dy = (y - cy) * scale;
                     if (_terrainSquare ? Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy)) > _terrainRadius : dx * dx + dy * dy > radius2) continue;

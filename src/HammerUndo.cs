@@ -106,12 +106,12 @@ namespace ValheimCheatMenu
     [HarmonyPatch(typeof(Piece), "DropResources")]
     internal static class HammerRemovalDropHook
     {
-        private static bool _resources, _items;
+        private static bool _dropResourcesPatched, _dropItemPatched;
 
         /// <summary>True once both patches are in place, so removals can know their cost.</summary>
-        internal static bool CapturesNativeDrops => _resources && _items;
+        internal static bool CapturesNativeDrops => _dropResourcesPatched && _dropItemPatched;
 
-        private static void Prepare(System.Reflection.MethodBase original) { if (original != null) _resources = true; }
+        private static void Prepare(System.Reflection.MethodBase original) { if (original != null) _dropResourcesPatched = true; }
 
         private static void Prefix(Piece __instance, out bool __state)
         {
@@ -130,7 +130,7 @@ namespace ValheimCheatMenu
         [HarmonyPatch(typeof(ItemDrop), "DropItem")]
         private static class CaptureDrop
         {
-            private static void Prepare(System.Reflection.MethodBase original) { if (original != null) _items = true; }
+            private static void Prepare(System.Reflection.MethodBase original) { if (original != null) _dropItemPatched = true; }
 
             private static void Postfix(ItemDrop __result)
             {

@@ -78,21 +78,20 @@ namespace ValheimCheatMenu
             }
             Piece piece = instance.GetComponent<Piece>();
             ZNetView view = BuildingView(piece);
-            ZDO record = view == null ? null : view.GetZDO();
+            ZDO zdo = view == null ? null : view.GetZDO();
             // The loaded object has to carry the same ZDO id. Any other id means the recorded
             // piece is gone.
-            if (record == null || record.m_uid != id)
+            if (zdo == null || zdo.m_uid != id)
                 return HammerUndoStatus("Отмена пропущена: деталь уже удалена.", true);
             if (!EditDestination(piece.transform.position) || !BuildingAccess(piece, true))
                 return HammerUndoStatus(
                     "Деталь пока недоступна для отмены. Проверь расстояние и доступ.", false);
             // The piece is compared with the state captured at placement. A piece edited since
             // then is not removed.
-            if (!EditMatches(piece, record, state, true))
+            if (!EditMatches(piece, zdo, state, true))
                 return HammerUndoStatus("Отмена пропущена: деталь уже изменилась.", true);
 
-            Humanoid actor = Player.m_localPlayer;
-            Inventory inventory = actor.GetInventory();
+            Inventory inventory = Player.m_localPlayer.GetInventory();
             List<ItemDrop.ItemData> resources = inventory.GetAllItems();
             // Stack counts are written directly, so the inventory-changed call must exist before
             // anything is touched. With nothing spent, no notification is needed.
@@ -255,8 +254,7 @@ namespace ValheimCheatMenu
                 return HammerUndoStatus(
                     "Место занято, недоступно или разбор ещё синхронизируется. Повтори Ctrl+Z.", false);
 
-            Humanoid actor = Player.m_localPlayer;
-            Inventory inventory = actor.GetInventory();
+            Inventory inventory = Player.m_localPlayer.GetInventory();
             List<ItemDrop.ItemData> resources = inventory.GetAllItems();
             if (cost.Count > 0 && HammerInventoryChanged == null)
                 return HammerUndoStatus(

@@ -135,12 +135,12 @@ namespace ValheimCheatMenu
                 try
                 {
                     if (StorageBusyForOther(chest)) { skippedOpen++; continue; }
-                    ZNetView zdo = chest.GetComponent<ZNetView>();
-                    if (!zdo.IsOwner()) { skippedOwner++; continue; }
+                    ZNetView view = chest.GetComponent<ZNetView>();
+                    if (!view.IsOwner()) { skippedOwner++; continue; }
                     bool opened = !chest.IsInUse(); if (opened) StorageLoad?.Invoke(chest, null);
                     // These are checked again after loading, because the load can change whether
                     // the chest is accessible, in use or owned.
-                    if (!AccessibleStorage(chest, player) || StorageBusyForOther(chest) || !zdo.IsOwner()) continue;
+                    if (!AccessibleStorage(chest, player) || StorageBusyForOther(chest) || !view.IsOwner()) continue;
                     Inventory target = chest.GetInventory(); long before = moved;
                     // This iterates over a snapshot, because MoveItemToThis changes the player's
                     // item list during the loop.
@@ -358,10 +358,10 @@ namespace ValheimCheatMenu
         private bool TerrainAccess(TerrainUndo record)
         {
             if (record.Compiler == null || record.Map == null || Player.m_localPlayer == null) return false;
-            var zdo = record.Compiler.GetComponent<ZNetView>();
+            var view = record.Compiler.GetComponent<ZNetView>();
             // The edit is refused unless this client still owns the same ZDO that was recorded.
             // The recorded area must also still be within 100 m and pass the ward access check.
-            return zdo != null && zdo.IsValid() && zdo.IsOwner() && zdo.GetZDO() == record.Zdo && Vector3.Distance(Player.m_localPlayer.transform.position, record.Point) + record.BoundsRadius <= 100f && PrivateArea.CheckAccess(record.Point, record.BoundsRadius, false, false);
+            return view != null && view.IsValid() && view.IsOwner() && view.GetZDO() == record.Zdo && Vector3.Distance(Player.m_localPlayer.transform.position, record.Point) + record.BoundsRadius <= 100f && PrivateArea.CheckAccess(record.Point, record.BoundsRadius, false, false);
         }
     }
 }

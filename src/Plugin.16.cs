@@ -204,13 +204,13 @@ public partial class Plugin
                 restored += recordRestored;
                 // Mask entries that no longer held their painted value are counted as skipped.
                 if (record.MaskApplied) skipped += record.Mask.Count - recordRestored;
-                foreach (TerrainVertex point in record.Vertices)
+                foreach (TerrainVertex vertex in record.Vertices)
                 {
-                    int index = point.Index;
-                    if (index >= level.Length || !TerrainUndoMatches(level[index], smooth[index], modified[index], point.AfterLevel, point.AfterSmooth, point.AfterModified)) { ++skipped; continue; }
-                    level[index] = point.BeforeLevel;
-                    smooth[index] = point.BeforeSmooth;
-                    modified[index] = point.BeforeModified;
+                    int index = vertex.Index;
+                    if (index >= level.Length || !TerrainUndoMatches(level[index], smooth[index], modified[index], vertex.AfterLevel, vertex.AfterSmooth, vertex.AfterModified)) { ++skipped; continue; }
+                    level[index] = vertex.BeforeLevel;
+                    smooth[index] = vertex.BeforeSmooth;
+                    modified[index] = vertex.BeforeModified;
                     ++restored;
                     ++recordRestored;
                 }

@@ -213,8 +213,8 @@ namespace ValheimCheatMenu
                 ItemSearchEntry entry = _itemSearchResults[index];
                 Rect cell = new Rect(index % columns * width + 3f, index / columns * height + 3f, width - 6f, height - 6f);
                 GUI.Box(cell, GUIContent.none, entry == _selectedItem ? _playerOnStyle : _playerOffStyle);
-                float icon = Mathf.Min(cell.width - 30f, cell.height - 52f);
-                DrawItemIcon(entry, new Rect(cell.center.x - icon / 2f, cell.y + 8f, icon, icon));
+                float iconSize = Mathf.Min(cell.width - 30f, cell.height - 52f);
+                DrawItemIcon(entry, new Rect(cell.center.x - iconSize / 2f, cell.y + 8f, iconSize, iconSize));
                 GUI.Label(new Rect(cell.x + 4f, cell.yMax - 42f, cell.width - 8f, 40f), MenuLanguage.Text(entry.DisplayName), _catalogText);
                 if (carried.TryGetValue(entry.PrefabName, out int have) && have > 0)
                     WorkshopBadge(new Rect(cell.x + 4f, cell.y + 4f, 48f, 20f), "×" + have);

@@ -32,7 +32,7 @@ public partial class Plugin
         internal Texture2D[] Parts = new Texture2D[9];
     }
 
-    // What the remaining helpers of pages outside this commit (world map, appearance, effects, function search) refer to.
+    // Types used by the world map, appearance, effects and function search helpers.
     private sealed class WorldMapMarker { internal Vector3 Position; internal string Name, Kind, Key; }
     private sealed class EffectEntry { }
     private sealed class MenuFeature { }
