@@ -38,11 +38,11 @@ internal sealed class BossAbilitySpec{internal bool Aoe,Volley,Status;internal i
   /// 100 skips the roll.
   /// </summary>
   static void Postfix(Character __instance,HitData __1,float __state)
-  {if(__instance is not Player||!__instance.IsOwner()||__instance.IsDead()||__instance.GetHealth()>=__state||__1==null)return;var a=__1.GetAttacker();var b=a==null?null:a.GetComponent<BossBattleActor>();var c=b==null?null:b.Spec;if(c==null||!c.Abilities.Status)return;var d=a.GetComponent<ZNetView>();if(d==null||!d.IsValid())return;var e=c.Abilities;if(!BossAbilitySpec.Active(e.StatusPhase,d.GetZDO().GetInt(BossBattle.PhaseKey))||e.StatusChance<=0||e.StatusChance<100&&UnityEngine.Random.value>=e.StatusChance/100)return;
+  {if(__instance is not Player||!__instance.IsOwner()||__instance.IsDead()||__instance.GetHealth()>=__state||__1==null)return;var attacker=__1.GetAttacker();var battle=attacker==null?null:attacker.GetComponent<BossBattleActor>();var spec=battle==null?null:battle.Spec;if(spec==null||!spec.Abilities.Status)return;var view=attacker.GetComponent<ZNetView>();if(view==null||!view.IsValid())return;var abilities=spec.Abilities;if(!BossAbilitySpec.Active(abilities.StatusPhase,view.GetZDO().GetInt(BossBattle.PhaseKey))||abilities.StatusChance<=0||abilities.StatusChance<100&&UnityEngine.Random.value>=abilities.StatusChance/100)return;
    // Lifetime is set again after ResetTime because AddStatusEffect may return an effect that is
    // already running. Exceptions are logged so a failing effect cannot break damage handling.
-   var f=e.StatusKind==0?"Burning":e.StatusKind==1?"Poison":"Frost";StatusEffect g=ObjectDB.instance==null?null:ObjectDB.instance.GetStatusEffect(f.GetStableHashCode());if(g==null)return;try{StatusEffect h=g.Clone();h.m_ttl=e.StatusSeconds;StatusEffect i=__instance.GetSEMan().AddStatusEffect(h,true);if(i==null)return;Plugin.ConfigureEffectDamage(i,f,e.StatusDose,(int)e.StatusSeconds);i.SetAttacker(a);i.ResetTime();i.m_ttl=e.StatusSeconds;}catch(Exception ex){Debug.LogWarning("[Boss hit effect] "+ex.Message);}}}
-internal sealed class BossBattleActor:MonoBehaviour{internal Character Actor;internal CustomBossSpec Spec;ZNetView _view;float[] _movement;float _at;float _speedFactor=-1;int _mask;internal string Group="";
+   var effectName=abilities.StatusKind==0?"Burning":abilities.StatusKind==1?"Poison":"Frost";StatusEffect template=ObjectDB.instance==null?null:ObjectDB.instance.GetStatusEffect(effectName.GetStableHashCode());if(template==null)return;try{StatusEffect clone=template.Clone();clone.m_ttl=abilities.StatusSeconds;StatusEffect applied=__instance.GetSEMan().AddStatusEffect(clone,true);if(applied==null)return;Plugin.ConfigureEffectDamage(applied,effectName,abilities.StatusDose,(int)abilities.StatusSeconds);applied.SetAttacker(attacker);applied.ResetTime();applied.m_ttl=abilities.StatusSeconds;}catch(Exception ex){Debug.LogWarning("[Boss hit effect] "+ex.Message);}}}
+internal sealed class BossBattleActor:MonoBehaviour{internal Character Actor;internal CustomBossSpec Spec;ZNetView _view;float[] _movement;float _nextUpdateAt;float _speedFactor=-1;int _mask;internal string Group="";
  /// <summary>
  /// Only the owner creates the group id, so every client reads the same one from the ZDO. Base
  /// speeds are snapshotted so phase factors scale the originals instead of compounding.
@@ -53,17 +53,17 @@ internal sealed class BossBattleActor:MonoBehaviour{internal Character Actor;int
  /// m. Configure passes false, so rage already active on load is not announced. Speeds are
  /// rewritten only when the factor changes. The initial -1 forces the first write.
  /// </summary>
- void RefreshFactors(bool announce=true){if(Spec==null||_movement==null||_view==null||!_view.IsValid())return;int phase=_view.GetZDO().GetInt(BossBattle.PhaseKey);bool rage=Spec.RageEnabled&&(_mask&BossBattleRules.RageBit)==0&&(phase&BossBattleRules.RageBit)!=0;_mask=phase;var player=Player.m_localPlayer;if(announce&&rage&&!Actor.IsDead()&&Actor.GetHealth()>0&&player!=null&&!player.IsDead()&&(player.transform.position-Actor.transform.position).sqrMagnitude<=80*80)player.Message(MessageHud.MessageType.Center,MenuLanguage.Text("<color=#FFD54F>"+Spec.Name+" в ярости!</color>"));float factor=BossBattleRules.Factor(Spec,_mask,false);if(Mathf.Approximately(factor,_speedFactor))return;Actor.m_speed=_movement[0]*factor;Actor.m_walkSpeed=_movement[1]*factor;Actor.m_runSpeed=_movement[2]*factor;Actor.m_crouchSpeed=_movement[3]*factor;Actor.m_swimSpeed=_movement[4]*factor;Actor.m_flySlowSpeed=_movement[5]*factor;Actor.m_flyFastSpeed=_movement[6]*factor;_speedFactor=factor;}
+ void RefreshFactors(bool announce=true){if(Spec==null||_movement==null||_view==null||!_view.IsValid())return;int mask=_view.GetZDO().GetInt(BossBattle.PhaseKey);bool rage=Spec.RageEnabled&&(_mask&BossBattleRules.RageBit)==0&&(mask&BossBattleRules.RageBit)!=0;_mask=mask;var player=Player.m_localPlayer;if(announce&&rage&&!Actor.IsDead()&&Actor.GetHealth()>0&&player!=null&&!player.IsDead()&&(player.transform.position-Actor.transform.position).sqrMagnitude<=80*80)player.Message(MessageHud.MessageType.Center,MenuLanguage.Text("<color=#FFD54F>"+Spec.Name+" в ярости!</color>"));float factor=BossBattleRules.Factor(Spec,_mask,false);if(Mathf.Approximately(factor,_speedFactor))return;Actor.m_speed=_movement[0]*factor;Actor.m_walkSpeed=_movement[1]*factor;Actor.m_runSpeed=_movement[2]*factor;Actor.m_crouchSpeed=_movement[3]*factor;Actor.m_swimSpeed=_movement[4]*factor;Actor.m_flySlowSpeed=_movement[5]*factor;Actor.m_flyFastSpeed=_movement[6]*factor;_speedFactor=factor;}
  /// <summary>
  /// Runs at most every 0.5 s. Non-owners still refresh speed from the owner's ZDO phase mask.
  /// </summary>
- void Update(){if(Time.time<_at)return;_at=Time.time+0.5f;if(Actor==null||_view==null||!_view.IsValid())return;if(Group.Length==0)Group=_view.GetZDO().GetString(BossBattle.GroupKey);RefreshFactors();
+ void Update(){if(Time.time<_nextUpdateAt)return;_nextUpdateAt=Time.time+0.5f;if(Actor==null||_view==null||!_view.IsValid())return;if(Group.Length==0)Group=_view.GetZDO().GetString(BossBattle.GroupKey);RefreshFactors();
   // Only the owner advances phases and summons, and only while a player is within 80 m.
   if(Spec==null||!_view.IsOwner()||Actor.IsDead()||Actor.GetHealth()<=0||BossBattle.NearestPlayer(Actor)==null)return;
-  int phase=BossBattleRules.Advance(Spec,_mask,Actor.GetHealthPercentage()*100);
+  int mask=BossBattleRules.Advance(Spec,_mask,Actor.GetHealthPercentage()*100);
   // Helpers spawn only for phase bits that were newly set. The rage bit lies beyond Phases.Length,
   // so it never triggers a spawn.
-  if(phase!=_mask){int old=_mask;_view.GetZDO().Set(BossBattle.PhaseKey,phase);RefreshFactors();for(int i=0;i<Spec.Phases.Length;i++)if((phase&1<<i)!=0&&(old&1<<i)==0)SpawnHelpers(Spec.Phases[i].Helpers);}
+  if(mask!=_mask){int old=_mask;_view.GetZDO().Set(BossBattle.PhaseKey,mask);RefreshFactors();for(int i=0;i<Spec.Phases.Length;i++)if((mask&1<<i)!=0&&(old&1<<i)==0)SpawnHelpers(Spec.Phases[i].Helpers);}
   if(!Spec.SummonsEnabled||ZNet.instance==null||Actor.GetBaseAI()==null||!Actor.GetBaseAI().IsAlerted())return;
   // The next summon time is stored in the ZDO in ticks, at 10,000,000 per second, so an interval
   // of 30 adds 300,000,000. The first pass (stored 0) only arms the timer and spawns nothing.
@@ -80,8 +80,8 @@ internal sealed class BossBattleActor:MonoBehaviour{internal Character Actor;int
 /// ZDO keys are hashes of these exact strings. Renaming one loses the values already stored under
 /// it.
 /// </summary>
-internal static class BossBattle{static readonly MethodInfo Target=AccessTools.Method(typeof(MonsterAI),"SetTarget",[typeof(Character)]);static readonly MethodInfo Alert=AccessTools.Method(typeof(BaseAI),"SetAlerted",[typeof(bool)]);internal static readonly int GroupKey="ValheimCheatMenu.BossGroup.v1".GetStableHashCode(),PhaseKey="ValheimCheatMenu.BossPhases.v1".GetStableHashCode(),SummonKey="ValheimCheatMenu.BossSummonAt.v1".GetStableHashCode();
- internal static void StartAttack(MonsterAI ai,Player target){Target.Invoke(ai,[target]);Alert.Invoke(ai,[true]);}internal static bool HelperPrefab(GameObject prefab)=>prefab!=null&&prefab.GetComponent<Character>()!=null&&prefab.GetComponent<Player>()==null&&prefab.GetComponent<MonsterAI>()!=null;
+internal static class BossBattle{static readonly MethodInfo SetTarget=AccessTools.Method(typeof(MonsterAI),"SetTarget",[typeof(Character)]);static readonly MethodInfo SetAlerted=AccessTools.Method(typeof(BaseAI),"SetAlerted",[typeof(bool)]);internal static readonly int GroupKey="ValheimCheatMenu.BossGroup.v1".GetStableHashCode(),PhaseKey="ValheimCheatMenu.BossPhases.v1".GetStableHashCode(),SummonKey="ValheimCheatMenu.BossSummonAt.v1".GetStableHashCode();
+ internal static void StartAttack(MonsterAI ai,Player target){SetTarget.Invoke(ai,[target]);SetAlerted.Invoke(ai,[true]);}internal static bool HelperPrefab(GameObject prefab)=>prefab!=null&&prefab.GetComponent<Character>()!=null&&prefab.GetComponent<Player>()==null&&prefab.GetComponent<MonsterAI>()!=null;
  /// <summary>
  /// Prefers the component's cached group and falls back to the ZDO. Creatures without the component
  /// still count as grouped. Players never belong to a group.

@@ -30,7 +30,7 @@ internal sealed class BossAbilityActor : MonoBehaviour
     internal Character Actor;
     internal CustomBossSpec Spec;
     private ZNetView _view;
-    private float _tick, _shotAt;
+    private float _nextTickAt, _shotAt;
     private int _shots;
     private int _fired;
     private long _shownWarning;
@@ -58,8 +58,8 @@ internal sealed class BossAbilityActor : MonoBehaviour
 
     private void Update()
     {
-        if (Time.time < _tick) return;
-        _tick = Time.time + Tick;
+        if (Time.time < _nextTickAt) return;
+        _nextTickAt = Time.time + Tick;
         if (Actor == null || _view == null || !_view.IsValid() || ZNet.instance == null)
         {
             ClearWarning();
@@ -101,8 +101,8 @@ internal sealed class BossAbilityActor : MonoBehaviour
         }
 
         BossAbilitySpec abilities = Spec.Abilities;
-        int phase = zdo.GetInt(BossBattle.PhaseKey, 0);
-        if (abilities.Aoe && BossAbilitySpec.Active(abilities.AoePhase, phase))
+        int mask = zdo.GetInt(BossBattle.PhaseKey, 0);
+        if (abilities.Aoe && BossAbilitySpec.Active(abilities.AoePhase, mask))
         {
             // A due strike resolves before the next is scheduled. It hits live players within
             // Radius of the stored centre.
@@ -131,7 +131,7 @@ internal sealed class BossAbilityActor : MonoBehaviour
             }
         }
 
-        if (!abilities.Volley || !BossAbilitySpec.Active(abilities.VolleyPhase, phase)) return;
+        if (!abilities.Volley || !BossAbilitySpec.Active(abilities.VolleyPhase, mask)) return;
         // A new volley starts only after the previous one has fired all its shots.
         if (_shots == 0 && Due(zdo, VolleyNext, now, abilities.VolleyInterval))
         {

@@ -170,8 +170,8 @@ namespace ValheimCheatMenu {
             // Null entries are filtered out because cached prefabs can be destroyed after the list
             // was built. Search matches either the spaced name or the raw prefab name.
             var allProjectiles=_bossProjectiles.Where(p => p != null && StorageTextMatch(p.name.Replace('_',' '),p.name,_bossProjectileSearch)).ToList();
-            Rect store=new Rect(0f,y,w,170f); y+=182f;
-            _bossProjectileScroll=GUI.BeginScrollView(store,_bossProjectileScroll,new Rect(0f,0f,w-22f,Mathf.Max(170,allProjectiles.Count*44)));
+            Rect projectileBox=new Rect(0f,y,w,170f); y+=182f;
+            _bossProjectileScroll=GUI.BeginScrollView(projectileBox,_bossProjectileScroll,new Rect(0f,0f,w-22f,Mathf.Max(170,allProjectiles.Count*44)));
             // Rows are 44 px and the box is 170 px, so the window ends 214 px (box plus one row)
             // past the offset.
             for(int i=Mathf.Max(0,(int)(_bossProjectileScroll.y/44f));i<allProjectiles.Count&&i*44<_bossProjectileScroll.y+214f;i++)

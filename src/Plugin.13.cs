@@ -134,7 +134,7 @@ namespace ValheimCheatMenu
             _buildingSelection.Keys.Remove(id);
             _buildingSelected.Remove(piece);
             _buildingScanAt = 0f;
-            _buildingBoundsAt = 0f;
+            _buildingHighlightAt = 0f;
             // This is the total of all spent stacks, for example 2 wood and 1 stone gives 3.
             int refunded = spent.Sum(item => item.m_stack);
             return HammerUndoStatus(
@@ -226,7 +226,7 @@ namespace ValheimCheatMenu
                     }
                     PushMenuUndo("Разбор: " + name, delegate {
                         return RestoreHammerRemoval(batch, record, cost, name); });
-                    _buildingScanAt = _buildingBoundsAt = 0f;
+                    _buildingScanAt = _buildingHighlightAt = 0f;
                     return;
                 }
                 catch (Exception error)
@@ -303,7 +303,7 @@ namespace ValheimCheatMenu
             {
                 Logger.LogWarning("[Hammer removal support] " + error);
             }
-            _buildingScanAt = _buildingBoundsAt = 0f;
+            _buildingScanAt = _buildingHighlightAt = 0f;
             return HammerUndoStatus("Разбор отменён: " + name + ".", true);
         }
 

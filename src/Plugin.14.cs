@@ -49,12 +49,12 @@ namespace ValheimCheatMenu
                 {
                     if (info == null) continue;
 
-                    object publicPosition = ReadWorldMapMember(info, "m_publicPosition");
+                    object publicPosition = ReadMember(info, "m_publicPosition");
                     // Only players who share their position publicly get a marker. A missing or
                     // non-bool flag counts as not shared.
                     if (!(publicPosition is bool isPublic && isPublic)) continue;
 
-                    object rawPosition = ReadWorldMapMember(info, "m_position");
+                    object rawPosition = ReadMember(info, "m_position");
                     if (!(rawPosition is Vector3 pos)) continue;
 
                     // An entry within 2 units of the local character is taken to be that
@@ -62,7 +62,7 @@ namespace ValheimCheatMenu
                     if (localMarkerPlayer != null &&
                         Vector3.Distance(pos, localMarkerPlayer.transform.position) < 2f) continue;
 
-                    string name = ReadWorldMapMember(info, "m_name") as string ?? "Игрок";
+                    string name = ReadMember(info, "m_name") as string ?? "Игрок";
                     string key = "player|" + name;
                     // HashSet.Add returns false for a key already present. Two players with the
                     // same name therefore get only the first marker.
@@ -88,7 +88,7 @@ namespace ValheimCheatMenu
         /// Reads a field first, then a non-indexed property, of any object. Returns null for a null
         /// instance or a missing member, so callers must type-check the result.
         /// </summary>
-        private object ReadWorldMapMember(object instance, string memberName)
+        private object ReadMember(object instance, string memberName)
         {
             if (instance == null) return null;
             Type type = instance.GetType();
@@ -171,8 +171,8 @@ namespace ValheimCheatMenu
                 return;
             }
 
-            // Processes at most SpawnCatalogBatchSize names per call. With a batch of 50 and 120
-            // names, the calls cover 0–49, 50–99 and 100–119, and the last call also finishes the
+            // Processes at most SpawnCatalogBatchSize names per call. With a batch of 30 and 70
+            // names, the calls cover 0–29, 30–59 and 60–69, and the last call also finishes the
             // catalog.
             int stop = Mathf.Min(_spawnCatalogBuildIndex + SpawnCatalogBatchSize, _spawnPrefabNames.Count);
             while (_spawnCatalogBuildIndex < stop)
@@ -223,14 +223,14 @@ namespace ValheimCheatMenu
 
             if (prefab.GetComponent<Player>() != null || prefab.GetComponentInChildren<Player>() != null) return;
 
-            string rawName = ReadWorldMapMember(character, "m_name") as string;
+            string rawName = ReadMember(character, "m_name") as string;
             string displayName = string.IsNullOrEmpty(rawName) ? prefabName : ResolveItemDisplayName(rawName);
             // A name that still starts with "$" is treated as unresolved and falls back to the
             // prefab name.
             if (string.IsNullOrEmpty(displayName) || displayName.StartsWith("$")) displayName = prefabName;
 
             float baseHealth = 0.0f;
-            object rawHealth = ReadWorldMapMember(character, "m_health");
+            object rawHealth = ReadMember(character, "m_health");
             // Missing or non-float health is shown as 0.
             if (rawHealth is float health) baseHealth = health;
 
@@ -256,7 +256,7 @@ namespace ValheimCheatMenu
 
         private string BuildCreatureResistanceInfo(Character character)
         {
-            object raw = ReadWorldMapMember(character, "m_damageModifiers");
+            object raw = ReadMember(character, "m_damageModifiers");
             if (raw == null) return "Сведения о сопротивлениях недоступны.";
 
             string[,] types = new string[,] {
@@ -270,7 +270,7 @@ namespace ValheimCheatMenu
             {
                 string label = types[index, 0];
                 string member = types[index, 1];
-                object value = ReadWorldMapMember(raw, member);
+                object value = ReadMember(raw, member);
                 // Modifier members that are missing are skipped. If none are found, the caller
                 // gets the same fallback text as for missing modifiers.
                 if (value == null) continue;

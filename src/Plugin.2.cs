@@ -95,7 +95,7 @@ namespace ValheimCheatMenu
             // created pieces.
             Physics.SyncTransforms();
             ClearEditedNeighbors(); CancelEditPreview();
-            _buildingScanAt = _buildingBoundsAt = 0f;
+            _buildingScanAt = _buildingHighlightAt = 0f;
             _buildingStatus = _editStatus = _baseStatus;
         }
         private void DrawBaseRecovery(Rect area)

@@ -199,7 +199,7 @@ namespace ValheimCheatMenu
             ClearEditedNeighbors();
             CancelEditPreview();
             _buildingScanAt = 0f;
-            _buildingBoundsAt = 0f;
+            _buildingHighlightAt = 0f;
         }
         #endregion
 
@@ -327,7 +327,7 @@ namespace ValheimCheatMenu
             Physics.SyncTransforms();
             ClearEditedNeighbors();
             SyncBuildingSelection(true);
-            _buildingScanAt = _buildingBoundsAt = 0f;
+            _buildingScanAt = _buildingHighlightAt = 0f;
         }
 
         private bool DeletionAnchorFree(DeletedBuilding record, BuildingDeletion batch)
@@ -397,7 +397,7 @@ namespace ValheimCheatMenu
                 { Name = "Осталось восстановить: " + remaining.Count, Deleted = batch });
             Physics.SyncTransforms();
             ClearEditedNeighbors();
-            _buildingScanAt = _buildingBoundsAt = 0f;
+            _buildingScanAt = _buildingHighlightAt = 0f;
             _editStatus = _buildingStatus = "Восстановлено: " + restored + ". Осталось: " + remaining.Count +
                 (remaining.Count > 0 ?
                 ". Место занято, зона недоступна или удаление ещё синхронизируется. " +

@@ -310,7 +310,7 @@ public partial class Plugin : BaseUnityPlugin
         CancelEditPreview();
         // Zeroing these timestamps makes the next update treat both scans as due.
         _buildingScanAt = 0f;
-        _buildingBoundsAt = 0f;
+        _buildingHighlightAt = 0f;
     }
 
     private void UndoBuildingEdits(List<Plugin.EditChange> edits)
@@ -369,7 +369,7 @@ public partial class Plugin : BaseUnityPlugin
             }
         Physics.SyncTransforms();
         ClearEditedNeighbors();
-        _buildingScanAt = _buildingBoundsAt = 0f;
+        _buildingScanAt = _buildingHighlightAt = 0f;
         _blueprintStatus = _editStatus = _buildingStatus = "Отменено: " + undone + ". Пропущено изменённых или недоступных: " + skipped + ".";
     }
 

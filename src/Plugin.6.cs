@@ -286,13 +286,13 @@ namespace ValheimCheatMenu
                     if (_editGhostMaterial == null || count >= 1500) continue;
                     Transform copied = CopyEditMeshChain(renderer.transform, source, _editGhostRoot.transform, target);
                     copied.gameObject.AddComponent<MeshFilter>().sharedMesh = meshFilter.sharedMesh;
-                    MeshRenderer renderer2 = copied.gameObject.AddComponent<MeshRenderer>();
+                    MeshRenderer ghostRenderer = copied.gameObject.AddComponent<MeshRenderer>();
                     // Each submesh gets one material slot, with at least one slot.
-                    renderer2.sharedMaterials = Enumerable.Repeat(_editGhostMaterial, Math.Max(1, meshFilter.sharedMesh.subMeshCount)).ToArray();
-                    renderer2.shadowCastingMode = ShadowCastingMode.Off;
-                    renderer2.receiveShadows = false;
-                    renderer2.lightProbeUsage = LightProbeUsage.Off;
-                    renderer2.reflectionProbeUsage = ReflectionProbeUsage.Off;
+                    ghostRenderer.sharedMaterials = Enumerable.Repeat(_editGhostMaterial, Math.Max(1, meshFilter.sharedMesh.subMeshCount)).ToArray();
+                    ghostRenderer.shadowCastingMode = ShadowCastingMode.Off;
+                    ghostRenderer.receiveShadows = false;
+                    ghostRenderer.lightProbeUsage = LightProbeUsage.Off;
+                    ghostRenderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
                     count++;
                 }
                 // Pieces with no visible mesh add no bounds entry.

@@ -173,9 +173,9 @@ namespace ValheimCheatMenu
         private void DrawBuildingGenerator(Rect area)
         {
             EnsureWorkshopTheme();
-            float stackLimit=area.width*.49f;
-            Rect controlsPanel=new Rect(0,0,stackLimit,area.height);
-            Rect detailPanel=new Rect(stackLimit+12,0,area.width-stackLimit-12,area.height);
+            float splitX=area.width*.49f;
+            Rect controlsPanel=new Rect(0,0,splitX,area.height);
+            Rect detailPanel=new Rect(splitX+12,0,area.width-splitX-12,area.height);
             WorkshopPanel(controlsPanel,"ГЕНЕРАТОР ПОСТРОЕК",1);
             WorkshopPanel(detailPanel,"КОНСТРУКЦИЯ И РАЗМЕЩЕНИЕ",2);
             Rect controlsClip=new Rect(18,76,controlsPanel.width-36,controlsPanel.height-94);
@@ -183,7 +183,7 @@ namespace ValheimCheatMenu
                 new Rect(0,0,controlsClip.width-20,Mathf.Max(controlsClip.height,_generatorShape>=3?1150f:830f)));
             float w=controlsClip.width-22,y=0;bool enabled=GUI.enabled;
             // Shape buttons form two columns with 50 px rows. With 5 shapes that makes 3 rows, so
-            // line 148 moves y down by 158.
+            // the line after the loop moves y down by 158.
             for(int i=0;i<_generatorShapes.Length;i++)
                 if(WorldButton(new Rect((i%2)*w/2,y+i/2*50,w/2-4,44),_generatorShapes[i],_generatorShape==i)&&_generatorShape!=i)
                 {_generatorShape=i;GeneratorChanged();}
@@ -279,10 +279,10 @@ namespace ValheimCheatMenu
             BuildingText(new Rect(0,y,width,30),"Радиус: "+_buildingRadius+" м");y+=38;
             int radius=Mathf.RoundToInt(GUI.HorizontalSlider(new Rect(12,y,width-24,24),
                 _buildingRadius,1,100,_playerTrackStyle,_playerThumbStyle));y+=42;
-            // The radius and owner filter both reset _buildingScanAt to 0 whenever they change.
+            // The radius and player-only filter both reset _buildingScanAt to 0 whenever they change.
             if(radius!=_buildingRadius){_buildingRadius=radius;_buildingScanAt=0;}
-            bool owner=BuildingToggle(new Rect(0,y,width,42),"Только постройки игроков",_buildingPlayerOnly);y+=50;
-            if(owner!=_buildingPlayerOnly){_buildingPlayerOnly=owner;_buildingScanAt=0;}
+            bool playerOnly=BuildingToggle(new Rect(0,y,width,42),"Только постройки игроков",_buildingPlayerOnly);y+=50;
+            if(playerOnly!=_buildingPlayerOnly){_buildingPlayerOnly=playerOnly;_buildingScanAt=0;}
         }
         private void BuildingStatusPanel(float width,ref float y)
         {

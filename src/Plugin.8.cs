@@ -41,19 +41,19 @@ namespace ValheimCheatMenu
             _fuelActionScroll = GUI.BeginScrollView(actionsArea, _fuelActionScroll, new Rect(0f, 0f, actionsArea.width - 20f, Mathf.Max(actionsArea.height, 950f)));
             // GUI.enabled is saved and restored, so disabling the job buttons does not leak into
             // the status panel.
-            float x = actionsArea.width - 22f, y = 0f; bool last = GUI.enabled;
-            GUI.enabled = last && _buildingJob == null && Player.m_localPlayer != null; BuildingRadiusControls(x, ref y);
-            _fuelLights = BuildingToggle(new Rect(0f, y, x, 44f), "Факелы, костры и очаги", _fuelLights); y += 52f;
-            _fuelSmelters = BuildingToggle(new Rect(0f, y, x, 44f), "Плавильни и доменные печи", _fuelSmelters); y += 52f;
-            _fuelOvens = BuildingToggle(new Rect(0f, y, x, 44f), "Печи для еды", _fuelOvens); y += 52f;
-            _fuelShields = BuildingToggle(new Rect(0f, y, x, 44f), "Генераторы щита", _fuelShields); y += 60f;
-            if (WorldButton(new Rect(0f, y, x, 44f), "ЗАПРАВИТЬ ВСЁ В РАДИУСЕ", false)) BeginBuildingJob(true, false); y += 52f;
+            float w = actionsArea.width - 22f, y = 0f; bool enabled = GUI.enabled;
+            GUI.enabled = enabled && _buildingJob == null && Player.m_localPlayer != null; BuildingRadiusControls(w, ref y);
+            _fuelLights = BuildingToggle(new Rect(0f, y, w, 44f), "Факелы, костры и очаги", _fuelLights); y += 52f;
+            _fuelSmelters = BuildingToggle(new Rect(0f, y, w, 44f), "Плавильни и доменные печи", _fuelSmelters); y += 52f;
+            _fuelOvens = BuildingToggle(new Rect(0f, y, w, 44f), "Печи для еды", _fuelOvens); y += 52f;
+            _fuelShields = BuildingToggle(new Rect(0f, y, w, 44f), "Генераторы щита", _fuelShields); y += 60f;
+            if (WorldButton(new Rect(0f, y, w, 44f), "ЗАПРАВИТЬ ВСЁ В РАДИУСЕ", false)) BeginBuildingJob(true, false); y += 52f;
             // Refuelling the selection also needs at least one loaded selected piece.
-            GUI.enabled = last && _buildingJob == null && _buildingSelected.Count > 0 && Player.m_localPlayer != null;
-            if (WorldButton(new Rect(0f, y, x, 44f), "ЗАПРАВИТЬ ВЫДЕЛЕННОЕ", false)) BeginBuildingJob(true, true); y += 60f;
-            GUI.enabled = last;
-            BuildingStatusPanel(x, ref y);
-            BuildingText(new Rect(0f, y, x, 190f), "Расходуется только подходящее топливо из твоего инвентаря, до заполнения каждого устройства. Сундуки, сырьё для переработки и предметы с дополнительными данными не затрагиваются. Заправка не отменяется через Ctrl+Z: топливо может сразу начать гореть. Чужие сетевые объекты пропускаются.");
+            GUI.enabled = enabled && _buildingJob == null && _buildingSelected.Count > 0 && Player.m_localPlayer != null;
+            if (WorldButton(new Rect(0f, y, w, 44f), "ЗАПРАВИТЬ ВЫДЕЛЕННОЕ", false)) BeginBuildingJob(true, true); y += 60f;
+            GUI.enabled = enabled;
+            BuildingStatusPanel(w, ref y);
+            BuildingText(new Rect(0f, y, w, 190f), "Расходуется только подходящее топливо из твоего инвентаря, до заполнения каждого устройства. Сундуки, сырьё для переработки и предметы с дополнительными данными не затрагиваются. Заправка не отменяется через Ctrl+Z: топливо может сразу начать гореть. Чужие сетевые объекты пропускаются.");
             GUI.EndScrollView();
         }
 
@@ -149,8 +149,8 @@ namespace ValheimCheatMenu
             foreach (Piece piece in _buildingHighlighted)
                 if (!ShouldHighlightBuilding(piece)) _buildingHighlightRemoved.Add(piece);
             foreach (Piece piece in _buildingHighlightRemoved) { ResetBuildingHighlight(piece); _buildingHighlighted.Remove(piece); }
-            if (Time.unscaledTime < _buildingBoundsAt || MaterialMan.instance == null) return;
-            _buildingBoundsAt = Time.unscaledTime + 0.1f;
+            if (Time.unscaledTime < _buildingHighlightAt || MaterialMan.instance == null) return;
+            _buildingHighlightAt = Time.unscaledTime + 0.1f;
             foreach (Piece piece in WorldSelecting ? _worldBuildCandidates : _buildingSelected)
             {
                 if (!ShouldHighlightBuilding(piece)) continue;
@@ -239,7 +239,7 @@ namespace ValheimCheatMenu
             _buildingSelected.Clear();
             _buildingSelected.UnionWith(next);
             // Resetting the timer makes the new selection highlight on the next update.
-            _buildingBoundsAt = 0f;
+            _buildingHighlightAt = 0f;
             RememberBuildingSelection();
             Logger.LogInfo("[Building selection] " + name + ": " + BuildingSelectionCount);
         }
@@ -342,7 +342,7 @@ namespace ValheimCheatMenu
                 // pieces.
                 if (entry.SelectionIds != null) _buildingSelection.Set(entry.SelectionIds); else RememberBuildingSelection();
                 SyncBuildingSelection(true);
-                _buildingBoundsAt = 0f;
+                _buildingHighlightAt = 0f;
                 _editStatus = _buildingStatus = "Выделение восстановлено: " + BuildingSelectionCount + " объектов.";
                 return;
             }

@@ -50,7 +50,7 @@ namespace ValheimCheatMenu
         private BuildingJob _buildingJob;
         private Player _buildingPlayer;
         private ZNetScene _buildingScene;
-        private float _buildingScanAt, _buildingBoundsAt;
+        private float _buildingScanAt, _buildingHighlightAt;
         private Vector2 _buildingListScroll, _buildingActionScroll, _fuelListScroll, _fuelActionScroll;
         private bool _fuelShields;
         private const int BuildingLimit = 500;

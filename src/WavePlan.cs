@@ -28,8 +28,8 @@ internal sealed class WavePlan
     internal int StarsFor(WaveEntry entry, int round) => Math.Min(10, entry.Stars + (StarEvery == 0 ? 0 : Math.Max(0, round - 1) / StarEvery));
     internal List<WaveEntry> Build(int round)
     {
-        // Each entry is repeated by its count, so the cycle below keeps the plan's mix. The pool
-        // is empty unless the plan passes Valid.
+        // Each entry is repeated by its count, so the cycle below keeps the plan's mix. A plan
+        // that passes Valid has a non-empty pool.
         var pool = Entries.SelectMany(e => Enumerable.Repeat(e, e.Count)).ToList();
         var result = new List<WaveEntry>();
         for (int i = 0; i < CountFor(round); i++) { WaveEntry source = pool[i % pool.Count]; result.Add(new WaveEntry { Prefab = source.Prefab, Stars = StarsFor(source, round) }); }
