@@ -210,7 +210,7 @@ namespace ValheimCheatMenu
             {
                 if (r.ReadInt32() != 1) throw new FormatException("Неизвестный формат свойств");
                 s.Creator = r.ReadInt64(); s.CreatorIndex = r.ReadInt32();
-                s.DoorState = r.ReadBoolean() ? (int?)r.ReadInt32() : null;
+                s.DoorState = r.ReadBoolean() ? r.ReadInt32() : null;
                 // This reader is shared by vectors and quaternions, so a NaN or infinity in any
                 // component rejects the whole state.
                 Func<float> f = () => { float value = r.ReadSingle(); if (!BuildingRules.Finite(value)) throw new FormatException(); return value; };

@@ -16,16 +16,16 @@ namespace ValheimCheatMenu
         {
             EnsureWorkshopTheme();
             SyncBuildingSelection(false);
-            const float workbench = 12f;
+            const float gap = 12f;
             // The left panel takes 29% and the centre 37%, with two 12-pixel gaps. The right panel
             // gets the rest. Example: a width of 1000 gives a left of 290, a centre of 370
             // starting at 302, and a right of 316 starting at 684.
-            float blueprints = area.width * .29f;
-            float editor = area.width * .37f;
-            Rect left = new Rect(0, 0, blueprints, area.height);
-            Rect center = new Rect(blueprints + workbench, 0, editor, area.height);
-            Rect right = new Rect(center.xMax + workbench, 0,
-                area.width - center.xMax - workbench, area.height);
+            float leftWidth = area.width * .29f;
+            float centerWidth = area.width * .37f;
+            Rect left = new Rect(0, 0, leftWidth, area.height);
+            Rect center = new Rect(leftWidth + gap, 0, centerWidth, area.height);
+            Rect right = new Rect(center.xMax + gap, 0,
+                area.width - center.xMax - gap, area.height);
             WorkshopPanel(left, "БИБЛИОТЕКА ЧЕРТЕЖЕЙ", 0);
             WorkshopPanel(center, "РАЗМЕЩЕНИЕ КОПИИ", 1);
             WorkshopPanel(right, "СОСТАВ И СОХРАНЕНИЕ", 2);
@@ -171,9 +171,9 @@ namespace ValheimCheatMenu
             {
                 // The save card is at most 160 pixels or 27% of the panel height, whichever is
                 // smaller.
-                float status = Mathf.Min(160, right.height * .27f);
-                Rect save = new Rect(right.x + 16, right.height - status - 16,
-                    right.width - 32, status);
+                float saveHeight = Mathf.Min(160, right.height * .27f);
+                Rect save = new Rect(right.x + 16, right.height - saveHeight - 16,
+                    right.width - 32, saveHeight);
                 WaveCard(save);
                 BuildingText(new Rect(save.x + 10, save.y + 8, save.width - 20,
                     save.height - 16), _blueprintSaveStatus);

@@ -462,7 +462,7 @@ namespace ValheimCheatMenu
                 Scale = piece.transform.localScale,
                 Health = BuildingHealth(piece, wear), Maximum = wear.m_health,
                 Creator = piece.GetCreator(), CreatorIndex = piece.GetCreatorPlatformUserIdIndex(),
-                DoorState = piece.GetComponent<Door>() == null ? (int?)null : zdo.GetInt(ZDOVars.s_state, 0) };
+                DoorState = piece.GetComponent<Door>() == null ? null : zdo.GetInt(ZDOVars.s_state, 0) };
             ZDOConnection connection;
             ZDOExtraData.GetData(zdo.m_uid, out state.Floats, out state.Vectors,
                 out state.Quaternions, out state.Ints, out state.Longs, out state.Strings,
