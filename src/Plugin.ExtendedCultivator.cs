@@ -1,5 +1,5 @@
 // Kept out of the build: nothing calls this method and the ExtendedCultivator class it drives is not
-// part of the first commit.
+// part of the code.
 using BepInEx;
 
 namespace ValheimCheatMenu
